@@ -78,7 +78,7 @@ namespace GardeRio
         internal static void Act(byte action, int id, long playerId)
         {
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)Net.C.AdminAction);
+            pkg.Write((byte)Net.C.AdminAct);
             pkg.Write(action);
             pkg.Write(id);
             pkg.Write(playerId);
@@ -88,7 +88,7 @@ namespace GardeRio
         internal static void SetArena(float radius)
         {
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)Net.C.AdminArena);
+            pkg.Write((byte)Net.C.ArenaSet);
             pkg.Write(radius);
             Net.ToServer(pkg);
         }

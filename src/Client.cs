@@ -37,6 +37,9 @@ static class Client
         public float Eitr, MaxEitr;
     }
 
+    /// <summary>The answers to a ready check, as Member.Ready holds them.</summary>
+    internal enum Answer : byte { Ready = 1, Declined = 2 }
+
     internal static string GroupName = "";
     internal static int GroupColor;     // 24 bit RGB, 0 none
     internal static int SkillBonus;     // percent

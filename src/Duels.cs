@@ -90,7 +90,7 @@ namespace GardeRio
         internal static void GiveUp()
         {
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)Net.C.DuelGiveUp);
+            pkg.Write((byte)Net.C.DuelEnd);
             Net.ToServer(pkg);
         }
 

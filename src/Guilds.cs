@@ -56,11 +56,11 @@ namespace GardeRio
         internal static void RequestInfo()
         {
             float now = Time.realtimeSinceStartup;
-            // At most one GuildGet goes out every 3 seconds of real time. Real time keeps counting
+            // At most one GuildInfo request goes out every 3 seconds of real time. Real time keeps counting
             // when the game's time scale is changed.
             if (now < _nextRequest) return;
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)Net.C.GuildGet);
+            pkg.Write((byte)Net.C.GuildInfo);
             Net.ToServer(pkg);
             _nextRequest = now + 3f;
         }

@@ -37,7 +37,7 @@ namespace GardeRio
             if (!Client.ServerPresent || !Extra5.Known) return;
 
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)Net.C.ProgressBoss);
+            pkg.Write((byte)Net.C.BossKill);
             pkg.Write(boss.m_name);
             pkg.Write(witnesses.Count);
             foreach (long id in witnesses) pkg.Write(id);

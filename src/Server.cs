@@ -732,7 +732,7 @@ namespace GardeRio
         private static void Tell(Online target, string key, string arg = "")
         {
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)Net.S.Notice);
+            pkg.Write((byte)Net.S.Message);
             pkg.Write(key);
             pkg.Write(arg ?? "");
             Net.ToClient(target.Uid, pkg);
@@ -759,7 +759,7 @@ namespace GardeRio
         private static void SendSnapshot(Online target)
         {
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)Net.S.Groups);
+            pkg.Write((byte)Net.S.Snapshot);
             pkg.Write(Max);
             pkg.Write(Plugin.CfgFriendlyFire.Value);
             pkg.Write(Plugin.CfgAnyMemberCanInvite.Value);
@@ -1672,7 +1672,7 @@ namespace GardeRio
                 : new List<Group>();
 
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)Net.S.FinderList);
+            pkg.Write((byte)Net.S.Finder);
             pkg.Write(listed.Count);
             foreach (Group group in listed)
             {
