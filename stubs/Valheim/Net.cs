@@ -306,7 +306,11 @@ public class ZNet : MonoBehaviour
             ZDOMan.instance.SendAll(peer);
             SendPlayerList();
         }
-        else _world = peer.m_playerName;
+        else
+        {
+            _world = peer.m_playerName;
+            if (Player.m_localPlayer != null) SetCharacterID(Player.m_localPlayer.GetZDOID());
+        }
     }
 
     void RPC_PlayerList(ZRpc rpc, ZPackage pkg)

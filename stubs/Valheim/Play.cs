@@ -258,22 +258,21 @@ public static class Play
     static void Screen()
     {
         int button = 0, field = 0;
-        string last = null;
-        foreach (var e in GuiRecord.Last)
+        var drawn = GuiRecord.Last;
+        for (int i = 0; i < drawn.Count; i++)
         {
+            var e = drawn[i];
             switch (e.Kind)
             {
                 case "label":
-                    if (e.Text == last) continue;
-                    last = e.Text;
+                    // A shadowed text is drawn several times; its last pass holds its colour.
+                    if (i + 1 < drawn.Count && drawn[i + 1].Kind == "label" && drawn[i + 1].Text == e.Text) continue;
                     System.Console.WriteLine("[screen] " + e.Text.Replace("\n", " / ") + "  " + ColorUtility.ToHtmlStringRGB(e.Color));
                     break;
                 case "button":
-                    last = null;
                     System.Console.WriteLine("[screen] #" + ++button + " [" + (e.Text.Length > 0 ? e.Text : "swatch " + ColorUtility.ToHtmlStringRGB(e.Color)) + "]" + (e.Enabled ? "" : " (disabled)"));
                     break;
                 case "field":
-                    last = null;
                     System.Console.WriteLine("[screen] field " + ++field + ": \"" + e.Text + "\"");
                     break;
             }

@@ -1,0 +1,180 @@
+// The test harness: one machine played in this process as the example plays it (the plug-in on a
+// GameObject, the game stand-in started, engine frames), and other machines as remotes on the
+// stand-in network that speak the plug-in's own messages.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GardeRio.Tests
+{
+    internal sealed class World : IDisposable
+    {
+        internal readonly string Dir = Path.Combine(Path.GetTempPath(), "garderio-" + Guid.NewGuid().ToString("N"));
+        internal readonly List<Remote> Remotes = new List<Remote>();
+
+        /// <summary>Starts a machine ("host" or "server"), with settings written to its file first.</summary>
+        internal World(string mode = "host", string name = "PlayerA", string config = null)
+        {
+            Paths.ConfigPath = Path.Combine(Dir, "BepInEx", "config");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            if (config != null) File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), config);
+            Engine.Reset();
+            new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            Play.Start(mode, name, "127.0.0.1", 0, "World" + Guid.NewGuid().ToString("N").Substring(0, 6), "English");
+            Frames(3);
+        }
+
+        internal int Port => ZNet.instance.GetPort();
+
+        internal Remote Join(string name, Vector3 at = default)
+        {
+            var remote = new Remote(name, Port, at);
+            Remotes.Add(remote);
+            Until(() => remote.Received.Count > 0, "the server to answer " + name);
+            return remote;
+        }
+
+        internal void Frames(int n)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                Engine.Frame();
+                foreach (var r in Remotes) r.Update();
+            }
+        }
+
+        /// <summary>Runs frames (waiting for the network a little each) until the condition holds.</summary>
+        internal void Until(Func<bool> condition, string what)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                if (condition()) return;
+                Frames(1);
+                System.Threading.Thread.Sleep(5);
+            }
+            Assert.Fail("Waited in vain for " + what + ".\n" + Screen());
+        }
+
+        /// <summary>A line as the example hands it to the game, then a frame to draw it.</summary>
+        internal void Run(string line)
+        {
+            Assert.True(Play.Run(line), "unknown command " + line);
+            Frames(2);
+        }
+
+        internal static string Screen() => string.Join("\n", GuiRecord.Last.Select(e => e.Kind == "button" ? "[" + e.Text + "]" : e.Text));
+
+        internal static string Settings(params string[] lines) => string.Join("\n", lines);
+
+        public void Dispose()
+        {
+            foreach (var r in Remotes) r.Dispose();
+            new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+            Engine.Reset();
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>Another player's machine: it joins, shows its character and speaks the plug-in's messages.</summary>
+    internal sealed class Remote : IDisposable
+    {
+        internal readonly string Name;
+        internal readonly long Uid;
+        internal readonly long PlayerId;
+        internal Vector3 At;
+        internal readonly List<ZPackage> Received = new List<ZPackage>();
+        readonly ZRpc _rpc;
+        long _server;
+        int _revision;
+
+        internal Remote(string name, int port, Vector3 at)
+        {
+            Name = name;
+            PlayerId = Play.PlayerIdOf(name);
+            Uid = PlayerId * 7 + 3;
+            At = at;
+            var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, port);
+            _rpc = new ZRpc(new ZSocket(client));
+            _rpc.Register("PeerInfo", (rpc, pkg) =>
+            {
+                _server = pkg.ReadLong();
+                Move(At);
+                var id = new ZPackage();
+                id.Write(Character);
+                _rpc.Invoke("CharacterID", id);
+                Status();
+            });
+            _rpc.Register("RoutedRPC", (rpc, pkg) =>
+            {
+                var data = new ZRoutedRpc.RoutedRPCData();
+                data.Deserialize(pkg);
+                if (data.m_methodHash != Net.ToClientRpc.GetStableHashCode()) return;
+                data.m_parameters.SetPos(0);
+                Received.Add(data.m_parameters.ReadPackage());
+            });
+            var hello = new ZPackage();
+            hello.Write(Uid);
+            hello.Write(name);
+            _rpc.Invoke("PeerInfo", hello);
+        }
+
+        internal ZDOID Character => new ZDOID(Uid, 1u);
+
+        /// <summary>The character's state, as its owner sends it to the server.</summary>
+        internal void Move(Vector3 at, float health = 100f)
+        {
+            At = at;
+            var pkg = new ZPackage();
+            pkg.Write(Character); pkg.Write("Player"); pkg.Write(Uid); pkg.Write(at); pkg.Write(++_revision);
+            pkg.Write(0);
+            pkg.Write(1); pkg.Write(ZDOVars.s_playerID); pkg.Write(PlayerId);
+            pkg.Write(2); pkg.Write(ZDOVars.s_health); pkg.Write(health); pkg.Write(ZDOVars.s_maxHealth); pkg.Write(100f);
+            pkg.Write(1); pkg.Write(ZDOVars.s_playerName); pkg.Write(Name);
+            _rpc.Invoke("ZDOData", pkg);
+        }
+
+        internal void Status(float health = 100f) => Send(Net.C.Status, PlayerId, Name, health, 100f, At);
+
+        /// <summary>One of the plug-in's messages to the server, from this machine.</summary>
+        internal void Send(Net.C op, params object[] values)
+        {
+            var message = new ZPackage();
+            message.Write((byte)op);
+            foreach (object v in values) message.WriteObject(v);
+            var data = new ZRoutedRpc.RoutedRPCData
+            {
+                m_senderPeerID = Uid, m_targetPeerID = _server, m_methodHash = Net.ToServerRpc.GetStableHashCode()
+            };
+            data.m_parameters.Write(message);
+            var pkg = new ZPackage();
+            data.Serialize(pkg);
+            _rpc.Invoke("RoutedRPC", pkg);
+        }
+
+        /// <summary>The texts the server told this machine (its Message packets: key and argument).</summary>
+        internal List<string> Messages()
+        {
+            var said = new List<string>();
+            foreach (var pkg in Received)
+            {
+                pkg.SetPos(0);
+                if (pkg.ReadByte() == (byte)Net.S.Message) said.Add(Strings.T(pkg.ReadString(), Words.Args(pkg.ReadString())));
+            }
+            return said;
+        }
+
+        internal void Update() => _rpc.Update();
+
+        public void Dispose() => _rpc.m_socket.Close();
+    }
+}
