@@ -16,5 +16,19 @@ namespace GardeRio.Tests
             Assert.Contains("Online players", World.Screen());
             Assert.Contains("[Invite]", World.Screen());
         }
+
+        // A machine that stops reporting (the plug-in off there) is shown without it after the silence.
+        [Fact]
+        public void SilentPlayerIsShownWithoutThePlugin()
+        {
+            using var world = new World();
+            world.Join("PlayerB", new Vector3(5f, 0f, 0f));
+            world.Run("press F6");
+            world.Run("skip 16");
+            world.Until(() => World.Screen().Contains("PlayerB  (no HL Groups)"), "PlayerB without the plug-in");
+            world.Run("press F6");
+            world.Run("look PlayerB");
+            Assert.Contains("PlayerB does not have HL Groups and cannot be invited", World.Screen());
+        }
     }
 }

@@ -265,8 +265,13 @@ public class ZNet : MonoBehaviour
         }
         else
         {
-            var client = new TcpClient();
-            client.Connect(IPAddress.Parse(address), port);
+            // A server started at the same moment may not listen yet: tries for ten seconds.
+            TcpClient client = null;
+            for (int tries = 0; client == null; tries++)
+            {
+                try { client = new TcpClient(); client.Connect(IPAddress.Parse(address), port); }
+                catch (SocketException) when (tries < 40) { client = null; Thread.Sleep(250); }
+            }
             var peer = new ZNetPeer(new ZSocket(client), true);
             Hook(peer);
             _peers.Add(peer);
@@ -309,6 +314,7 @@ public class ZNet : MonoBehaviour
         else
         {
             _world = peer.m_playerName;
+            ZDOMan.instance.SendAll(peer);
             if (Player.m_localPlayer != null) SetCharacterID(Player.m_localPlayer.GetZDOID());
         }
     }

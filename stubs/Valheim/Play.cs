@@ -252,6 +252,7 @@ public static class Play
         System.Console.WriteLine("[status] skills: " + string.Join(", ", me.m_skills.Levels.Select(s => s.Key + " " + s.Value.ToString("0.00", CultureInfo.InvariantCulture))));
         System.Console.WriteLine("[status] inventory: " + string.Join(", ", me.GetInventory().GetAllItems().Select(i => i.m_stack + " x " + Localization.instance.Localize(i.m_shared.m_name))));
         System.Console.WriteLine("[status] effects: " + string.Join(", ", me.GetSEMan().GetStatusEffects().Select(s => s.name)));
+        System.Console.WriteLine("[status] others: " + string.Join(", ", Player.GetAllPlayers().Where(p => p != me).Select(p => p.GetPlayerName() + " " + Mathf.RoundToInt(Vector3.Distance(p.transform.position, me.transform.position)) + " m")));
     }
 
     /// <summary>What the last GUI pass drew, then the game's bars on the HUD and the names over others.</summary>
