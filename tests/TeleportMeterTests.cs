@@ -31,6 +31,13 @@ namespace GardeRio.Tests
             return b;
         }
 
+        /// <summary>Opens the menu (left open or shut by an earlier test) on a tab.</summary>
+        static void Menu(World world, string tab = "My group")
+        {
+            if (!World.Screen().Contains("[Close  [F6]]")) world.Run("press F6");
+            world.Run("click " + tab);
+        }
+
         static bool Pin(string name) => Minimap.instance.m_pins.Any(p => p.m_type == Minimap.PinType.Boss && p.m_name == name);
 
         // Job 17: A goes to B once B says yes, pays nothing, waits out the cool-down; the leader summons B.
@@ -41,7 +48,7 @@ namespace GardeRio.Tests
             var b = Grouped(world);
             b.Move(new Vector3(100f, 0f, 40f));
             b.Status();
-            world.Run("press F6");
+            Menu(world);
             world.Run("click Go to");
             world.Until(() => Shown("Request sent to PlayerB"), "the request");
             // The server numbers its questions from 1 in each world.
@@ -64,7 +71,7 @@ namespace GardeRio.Tests
         {
             using var world = new World();
             var b = Grouped(world);
-            world.Run("press F6");
+            Menu(world);
             world.Run("click Go to");
             world.Run("click Go to");
             world.Until(() => Shown("PlayerB is answering another request right now"), "busy");
@@ -147,8 +154,11 @@ namespace GardeRio.Tests
             world.Run("look Wolf");
             world.Run("press H");
             world.Until(() => Pin("Wolf"), "the mark");
-            world.Run("skip 901");
-            world.Until(() => !Pin("Wolf"), "the mark lapsed");
+            // The clock goes on in steps short enough to keep the host's player heard.
+            for (int i = 0; i < 60; i++) world.Run("skip 14");
+            Assert.True(Pin("Wolf"));
+            for (int i = 0; i < 5; i++) world.Run("skip 14");
+            world.Until(() => !Pin("Wolf") && World.Screen().Contains("PlayerB"), "the mark lapsed");
         }
 
         // Job 19: each member's damage (a burn to the last hitter, none for a tame), reset, linger, drag.
@@ -169,7 +179,7 @@ namespace GardeRio.Tests
             Assert.Contains("PlayerA\n60 ", World.Screen());
             Assert.Contains("PlayerB\n30 ", World.Screen());
 
-            world.Run("press F6");
+            Menu(world);
             world.Run("click Reset the meter");
             world.Until(() => !World.Screen().Contains("Fight "), "the reset");
             Plugin.CfgMeterLinger.Value = 5;
@@ -177,7 +187,8 @@ namespace GardeRio.Tests
             world.Until(() => World.Screen().Contains("total 7"), "a new fight");
             world.Run("skip 6");
             world.Until(() => !World.Screen().Contains("total 7"), "the meter hidden");
-            world.Run("skip 15");
+            world.Run("skip 8");
+            world.Run("skip 7");
             world.Run("hit Troll 4");
             world.Until(() => World.Screen().Contains("total 4"), "a fight after a pause");
 
@@ -217,8 +228,7 @@ namespace GardeRio.Tests
             using var world = new World();
             Grouped(world);
             var c = world.Join("PlayerC", new Vector3(-20f, 0f, 0f));
-            world.Run("press F6");
-            world.Run("click Find a group");
+            Menu(world, "Find a group");
             world.Run("type 1 trolls tonight");
             world.Run("click List the group");
             world.Until(() => Shown("Your group is now listed"), "listed");
@@ -244,8 +254,7 @@ namespace GardeRio.Tests
             b.Send(Net.C.FinderSet, true, "me too");
             world.Until(() => b.Messages().Contains(Strings.T("not_leader")), "not the leader");
             var c = world.Join("PlayerC", new Vector3(-20f, 0f, 0f));
-            world.Run("press F6");
-            world.Run("click Find a group");
+            Menu(world, "Find a group");
             world.Run("click List the group");
             int id = Assert.Single(Listed(world, c)).Id;
             b.Send(Net.C.FinderJoin, id);
