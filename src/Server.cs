@@ -104,16 +104,6 @@ namespace GardeRio
             // second.
             _nextTick = now + 1.0f;
 
-            // Invitations time out, as do death markers, after an hour. Expired before the silent
-            // are dropped, so an inviter the same long tick finds silent is still told.
-            foreach (KeyValuePair<long, Server.Invite> pending in Invites.ToList())
-                if (pending.Value.Expires < now)
-                {
-                    Invites.Remove(pending.Key);
-                    if (ByPlayer.TryGetValue(pending.Value.From, out Online inviter))
-                        Tell(inviter, "invite_expired", NameOf(pending.Key));
-                }
-
             // Silence is how we know someone has closed the game or lost the connection.
             foreach (Online onlinePlayer in ByUid.Values.ToList())
             {
@@ -130,6 +120,15 @@ namespace GardeRio
                     WentOffline[onlinePlayer.PlayerId] = now;   // so the leadership may be taken from them if they stay away
                 }
             }
+
+            // Invitations time out, as do death markers, after an hour.
+            foreach (KeyValuePair<long, Server.Invite> pending in Invites.ToList())
+                if (pending.Value.Expires < now)
+                {
+                    Invites.Remove(pending.Key);
+                    if (ByPlayer.TryGetValue(pending.Value.From, out Online inviter))
+                        Tell(inviter, "invite_expired", NameOf(pending.Key));
+                }
 
             foreach (KeyValuePair<long, Death> d in Deaths.ToList())
                 if (now - d.Value.At > 3600f) Deaths.Remove(d.Key);
