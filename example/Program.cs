@@ -55,6 +55,18 @@ static bool Host(string line)
         return true;
     }
     string[] a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    // On a server with players joined, time passes in steps of 12 s, each followed by a second of
+    // frames, so their machines keep reporting as they would while the time passes.
+    if (a.Length == 2 && a[0] == "skip" && ZNet.instance.IsServer() && ZNet.instance.GetPeers().Count > 0
+        && float.TryParse(a[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float seconds))
+    {
+        for (; seconds > 0f; seconds -= 12f)
+        {
+            Play.Run("skip " + Mathf.Min(12f, seconds).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            for (int i = 0; i < 35; i++) { Engine.Frame(); Thread.Sleep(33); }
+        }
+        return true;
+    }
     if (a.Length == 0 || a[0] != "api") return false;
     if (a.Length > 1 && a[1] == "status") System.Console.WriteLine("[api] " + Api.StatusJson());
     else if (a.Length > 3 && a[1] == "group") System.Console.WriteLine("[api] " + Api.SameGroup(Play.PlayerIdOf(a[2]), Play.PlayerIdOf(a[3])).ToString().ToLowerInvariant());

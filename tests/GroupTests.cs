@@ -25,7 +25,7 @@ namespace GardeRio.Tests
             world.Run("look PlayerB");
             world.Run("press G");
             world.Until(() => InviteOn(b) == "PlayerA" && said.Has("[message] Invitation sent to PlayerB"), "the invitation");
-            world.Run("skip 61");
+            for (int i = 0; i < 5; i++) { world.Run("skip 13"); b.Status(); }
             world.Until(() => said.Has("[message] The invitation to PlayerB expired"), "the expiry");
             b.Status();
             world.Until(() => InviteOn(b) == null, "B's prompt to go");
