@@ -309,6 +309,8 @@ public class ZNet : MonoBehaviour
         else
         {
             _world = peer.m_playerName;
+            // What this machine made before the server answered (its character) goes now.
+            ZDOMan.instance.SendAll(peer);
             if (Player.m_localPlayer != null) SetCharacterID(Player.m_localPlayer.GetZDOID());
         }
     }
