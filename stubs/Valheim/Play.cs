@@ -89,8 +89,8 @@ public static class Play
         return go;
     }
 
-    /// <summary>The player, creature, piece or tombstone of that name nearest to the local player.</summary>
-    static GameObject Find(string name)
+    /// <summary>The player, creature, piece or tombstone of that name nearest to the local player (only a character when asked).</summary>
+    static GameObject Find(string name, bool character = false)
     {
         Vector3 from = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
         bool Named(GameObject go)
@@ -100,7 +100,7 @@ public static class Play
             if (go.GetComponent<Character>() is Character c) return Same(go.name, name) || Same(c.GetHoverName(), name);
             return Same(go.name, name) || Same(PieceWord(go.name), name);
         }
-        return ZNetScene.instance.Instances.Where(Named)
+        return ZNetScene.instance.Instances.Where(go => Named(go) && (!character || go.GetComponent<Character>() != null))
             .OrderBy(go => Vector3.Distance(go.transform.position, from)).FirstOrDefault();
     }
 
@@ -155,7 +155,7 @@ public static class Play
             }
             case "hit":
             {
-                Character target = Find(a[1])?.GetComponent<Character>();
+                Character target = Find(a[1], true)?.GetComponent<Character>();
                 if (target == null) { System.Console.WriteLine("[game] nothing called " + a[1]); return true; }
                 var hit = new HitData { m_damage = F(a[2]), m_point = target.transform.position, m_hitType = HitData.HitType.PlayerHit };
                 if (a.Length > 3) hit.m_hitType = a[3] == "burn" ? HitData.HitType.Burning : HitData.HitType.Poisoned;
