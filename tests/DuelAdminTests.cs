@@ -8,7 +8,7 @@ namespace GardeRio.Tests
 {
     public class DuelAdminTests
     {
-        /// <summary>What this machine printed while the test ran (its messages and log).</summary>
+        /// <summary>What this machine prints (messages, log) while it lives.</summary>
         sealed class Said : IDisposable
         {
             readonly StringWriter _text = new StringWriter();
@@ -18,7 +18,7 @@ namespace GardeRio.Tests
             public void Dispose() => System.Console.SetOut(_old);
         }
 
-        /// <summary>Opens the menu at a tab once the server's rules have brought it (the menu keeps it for the next tests).</summary>
+        /// <summary>Opens the menu at a tab once the server's rules brought it (the menu keeps it for later tests).</summary>
         static void Tab(World world, string tab)
         {
             if (!Ui.MenuOpen) world.Run("press F6");
@@ -38,7 +38,7 @@ namespace GardeRio.Tests
             foreach (var m in members)
             {
                 leader.Send(Net.C.Invite, m.Uid);
-                world.Until(() => leader.Messages().Contains("Invitation sent to " + m.Name), "the invitation of " + m.Name);
+                world.Until(() => leader.Messages().Contains("Invitation sent to " + m.Name), "invited " + m.Name);
                 m.Send(Net.C.Respond, true);
                 world.Until(() => leader.Messages().Contains(m.Name + " joined the group"), m.Name + " to join");
             }
@@ -51,16 +51,16 @@ namespace GardeRio.Tests
             var b = world.Join("PlayerB", new Vector3(3f, 0f, 10f));
             var d = world.Join("PlayerD", new Vector3(3f, 0f, 0f));
             Group(world, a, b);
-            world.Until(() => Player.GetAllPlayers().Count == 4, "the players");
+            world.Until(() => Player.GetAllPlayers().Count == 4, "players");
             world.Run("look PlayerD");
             world.Run("press G");
             d.Send(Net.C.Respond, true);
-            world.Until(() => Client.InGroup, "PlayerD to join the host");
+            world.Until(() => Client.InGroup, "D to join");
             a.Send(Net.C.DuelChallenge, Client.GroupId);
             world.Until(() => World.Screen().Contains("PlayerA's group challenges your group to a duel"), "the challenge");
             world.Run("press Y");
-            world.Until(() => World.Screen().Contains("Duel  0 - 0   against PlayerA's group"), "the duel's score");
-            world.Until(() => a.Messages().Contains("The duel has begun! Against: PlayerC's group"), "A to hear of it");
+            world.Until(() => World.Screen().Contains("Duel  0 - 0   against PlayerA's group"), "the score");
+            world.Until(() => a.Messages().Contains("The duel has begun! Against: PlayerC's group"), "A told");
             return new[] { a, b, d };
         }
 
@@ -78,11 +78,11 @@ namespace GardeRio.Tests
             Assert.True(Player.m_localPlayer.IsPVPEnabled());
 
             d.Send(Net.C.Died, d.At);
-            world.Until(() => World.Screen().Contains("Duel  0 - 1"), "D's death to score");
-            world.Until(() => b.Messages().Contains("PlayerD fell"), "B to hear of it");
+            world.Until(() => World.Screen().Contains("Duel  0 - 1"), "a point");
+            world.Until(() => b.Messages().Contains("PlayerD fell"), "B told");
             world.Run("die");
-            world.Until(() => a.Messages().Contains("You won the duel! Score 2 - 0"), "the win at the target");
-            world.Until(() => !Player.m_localPlayer.IsPVPEnabled(), "PvP back to off");
+            world.Until(() => a.Messages().Contains("You won the duel! Score 2 - 0"), "the win");
+            world.Until(() => !Player.m_localPlayer.IsPVPEnabled(), "PvP off");
             Assert.DoesNotContain("Duel  ", World.Screen());
             Tab(world, "My group");
         }
@@ -138,7 +138,7 @@ namespace GardeRio.Tests
 
             d.Send(Net.C.Died, new Vector3(100f, 0f, 0f));
             d.Send(Net.C.Died, d.At);
-            world.Until(() => World.Screen().Contains("Duel  0 - 1"), "the death inside to score");
+            world.Until(() => World.Screen().Contains("Duel  0 - 1"), "a point");
             d.Send(Net.C.DuelEnd);
             world.Until(() => d.Messages().Contains("Only the group leader can do that"), "D refused");
             Tab(world, "Duel");
@@ -150,10 +150,10 @@ namespace GardeRio.Tests
 
             world.Run("press F6");
             a.Send(Net.C.DuelChallenge, Client.GroupId);
-            world.Until(() => World.Screen().Contains("challenges your group"), "the second challenge");
+            world.Until(() => World.Screen().Contains("challenges your group"), "the challenge");
             world.Run("press Y");
-            world.Until(() => World.Screen().Contains("Duel  0 - 0"), "the second duel");
-            // The clock moves on five seconds at a time, with every machine still reporting.
+            world.Until(() => World.Screen().Contains("Duel  0 - 0"), "the duel");
+            // Five seconds at a time, every machine still reporting.
             for (int i = 0; i < 14 && !a.Messages().Contains("The duel ended in a draw. Score 0 - 0"); i++)
             {
                 int seen = a.Received.Count;
@@ -180,7 +180,7 @@ namespace GardeRio.Tests
             Assert.DoesNotContain("Arena set", said.ToString());
             world.Run("type 1 5");
             world.Run("click Put the arena here");
-            world.Until(() => said.ToString().Contains("Arena set, radius 10 m"), "the radius held to 10");
+            world.Until(() => said.ToString().Contains("Arena set, radius 10 m"), "radius 10");
             world.Run("type 1 40");
             world.Run("click Put the arena here");
             world.Until(() => World.Screen().Contains("An arena is set, radius 40 m."), "the arena");
@@ -197,7 +197,7 @@ namespace GardeRio.Tests
             world.Run("click Admin");
             world.Run("click Remove the arena");
             world.Run("click Sure?");
-            world.Until(() => !Minimap.instance.m_pins.Any(p => p.m_name == "Arena"), "the pin to go");
+            world.Until(() => !Minimap.instance.m_pins.Any(p => p.m_name == "Arena"), "no pin");
             Tab(world, "My group");
         }
 
@@ -214,7 +214,7 @@ namespace GardeRio.Tests
             c.Send(Net.C.GuildCreate, "Iron Wolves", "IW");
             world.Until(() => c.Messages().Contains("The guild Iron Wolves was founded"), "the guild");
             c.Send(Net.C.GuildInvite, d.Uid);
-            world.Until(() => c.Messages().Contains("Request sent to PlayerD"), "the guild invitation");
+            world.Until(() => c.Messages().Contains("Request sent to PlayerD"), "the ask");
             d.Send(Net.C.AskAnswer, true, 1);
             b.Send(Net.C.AdminAct, (byte)1, 1, 0L);
             world.Until(() => b.Messages().Contains("Only server admins can do that"), "B refused");
@@ -224,16 +224,16 @@ namespace GardeRio.Tests
             Assert.Contains("Groups (1)\nPlayerB's group   (3)\n[Disband]\nPlayerB\n[Remove]\nPlayerC\n[Remove]\nPlayerD\n[Remove]\n"
                 + "Guilds (1)\nIron Wolves [IW]   (2)\n[Disband]\nPlayerC\n[Remove]\nPlayerD\n[Remove]", Drawn());
             world.Run("click #9");
-            world.Until(() => d.Messages().Contains("You were removed from the group"), "D out of the group");
-            world.Until(() => World.Screen().Contains("PlayerB's group   (2)"), "the list to follow");
+            world.Until(() => d.Messages().Contains("You were removed from the group"), "D removed");
+            world.Until(() => World.Screen().Contains("PlayerB's group   (2)"), "the list");
             world.Run("click #11");
-            world.Until(() => d.Messages().Contains("You were removed from the guild Iron Wolves"), "D out of the guild");
+            world.Until(() => d.Messages().Contains("You were removed from the guild Iron Wolves"), "D out");
             world.Run("click Disband");
             world.Run("click Sure?");
-            world.Until(() => b.Messages().Contains("The group was disbanded"), "the group disbanded");
+            world.Until(() => b.Messages().Contains("The group was disbanded"), "disbanded");
             world.Run("click Disband");
             world.Run("click Sure?");
-            world.Until(() => c.Messages().Contains("The guild Iron Wolves was disbanded"), "the guild disbanded");
+            world.Until(() => c.Messages().Contains("The guild Iron Wolves was disbanded"), "guild disbanded");
             Assert.Contains("Admin PlayerA removed PlayerD from group 1.", said.ToString());
             Assert.Contains("Admin PlayerA disbanded guild 1 (Iron Wolves).", said.ToString());
             Tab(world, "My group");
