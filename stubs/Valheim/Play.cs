@@ -132,6 +132,16 @@ public static class Play
                 ZNet.instance?.Shutdown();
                 Quit = true;
                 return true;
+            // The server console spawns too; the creature is then the server's.
+            case "spawn":
+            {
+                int level = a.Length > 2 ? int.Parse(a[2]) : 1;
+                Vector3 at = a.Length > 4 ? new Vector3(F(a[3]), 0f, F(a[4])) : (me != null ? me.transform.position : Vector3.zero) + new Vector3(0f, 0f, 5f);
+                if (ZNetScene.instance.GetPrefab(a[1])?.GetComponent<Character>() == null) { System.Console.WriteLine("[game] no such creature: " + a[1]); return true; }
+                GameObject go = ZNetScene.instance.Spawn(a[1], at, zdo => zdo.Set(ZDOVars.s_level, level));
+                System.Console.WriteLine("[game] " + go.GetComponent<Character>().GetHoverText() + " at " + Where(at));
+                return true;
+            }
             case "admin":
                 ZNet.instance.m_adminList.Add(rest);
                 System.Console.WriteLine("[game] " + rest + " is on the admin list");
@@ -144,15 +154,6 @@ public static class Play
             case "ping": Chat.instance.SendPing(new Vector3(F(a[1]), 0f, F(a[2]))); return true;
             case "move": me.transform.position = new Vector3(F(a[1]), 0f, F(a[2])); System.Console.WriteLine("[game] standing at " + Where(me.transform.position)); return true;
             case "look": Look(rest); return true;
-            case "spawn":
-            {
-                int level = a.Length > 2 ? int.Parse(a[2]) : 1;
-                Vector3 at = a.Length > 4 ? new Vector3(F(a[3]), 0f, F(a[4])) : me.transform.position + new Vector3(0f, 0f, 5f);
-                if (ZNetScene.instance.GetPrefab(a[1])?.GetComponent<Character>() == null) { System.Console.WriteLine("[game] no such creature: " + a[1]); return true; }
-                GameObject go = ZNetScene.instance.Spawn(a[1], at, zdo => zdo.Set(ZDOVars.s_level, level));
-                System.Console.WriteLine("[game] " + go.GetComponent<Character>().GetHoverText() + " at " + Where(at));
-                return true;
-            }
             case "hit":
             {
                 Character target = Find(a[1])?.GetComponent<Character>();
