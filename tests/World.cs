@@ -22,14 +22,14 @@ namespace GardeRio.Tests
         internal readonly List<Remote> Remotes = new List<Remote>();
 
         /// <summary>Starts a machine ("host" or "server"), with settings written to its file first.</summary>
-        internal World(string mode = "host", string name = "PlayerA", string config = null)
+        internal World(string mode = "host", string name = "PlayerA", string config = null, string language = "English")
         {
             Paths.ConfigPath = Path.Combine(Dir, "BepInEx", "config");
             Directory.CreateDirectory(Paths.ConfigPath);
             if (config != null) File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), config);
             Engine.Reset();
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-            Play.Start(mode, name, "127.0.0.1", 0, "World" + Guid.NewGuid().ToString("N").Substring(0, 6), "English");
+            Play.Start(mode, name, "127.0.0.1", 0, "World" + Guid.NewGuid().ToString("N").Substring(0, 6), language);
             Frames(3);
         }
 
@@ -146,14 +146,17 @@ namespace GardeRio.Tests
         internal void Status(float health = 100f) => Send(Net.C.Status, PlayerId, Name, health, 100f, At);
 
         /// <summary>One of the plug-in's messages to the server, from this machine.</summary>
-        internal void Send(Net.C op, params object[] values)
+        internal void Send(Net.C op, params object[] values) => SendAs(Uid, op, values);
+
+        /// <summary>The same, claiming another machine as its sender.</summary>
+        internal void SendAs(long sender, Net.C op, params object[] values)
         {
             var message = new ZPackage();
             message.Write((byte)op);
             foreach (object v in values) message.WriteObject(v);
             var data = new ZRoutedRpc.RoutedRPCData
             {
-                m_senderPeerID = Uid, m_targetPeerID = _server, m_methodHash = Net.ToServerRpc.GetStableHashCode()
+                m_senderPeerID = sender, m_targetPeerID = _server, m_methodHash = Net.ToServerRpc.GetStableHashCode()
             };
             data.m_parameters.Write(message);
             var pkg = new ZPackage();

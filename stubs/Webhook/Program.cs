@@ -35,7 +35,7 @@ File.WriteAllText(certFile, made.ExportCertificatePem() + "\n");
 
 var listener = new TcpListener(IPAddress.Loopback, port);
 listener.Start();
-Console.WriteLine("[webhook] listening on 127.0.0.1:" + port + ", certificate in " + certFile);
+Console.WriteLine("[webhook] listening on 127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + ", certificate in " + certFile);
 while (true)
 {
     TcpClient client = listener.AcceptTcpClient();
