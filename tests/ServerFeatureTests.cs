@@ -106,10 +106,12 @@ namespace GardeRio.Tests
             b.Send(Net.C.GuildCreate, "Near Ones", "NEAR");
             c.Send(Net.C.GuildCreate, "Far Ones", "FAR");
             world.Until(() => Api.StatusJson().Contains("Far Ones"), "both guilds");
-            b.Send(Net.C.BossKill, "$enemy_troll", 1, b.PlayerId);
             world.Run("spawn Eikthyr 1 0 5");
             Creature("Eikthyr").Damage(new HitData { m_damage = 1000f });
             world.Until(() => b.Messages().Any(m => m.Contains("first victory")), "the near guild told");
+            b.Send(Net.C.BossKill, "$enemy_troll", 1, b.PlayerId);
+            b.Send(Net.C.GuildCreate, "Again", "AGN");
+            world.Until(() => b.Messages().Contains("You are already in a guild"), "the troll's report handled");
             Assert.Equal(new[] { "Your guild's first victory over Eikthyr" }, b.Messages().Where(m => m.Contains("victory")));
             Assert.DoesNotContain(c.Messages(), m => m.Contains("victory"));
 
