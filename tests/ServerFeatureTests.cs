@@ -118,8 +118,9 @@ namespace GardeRio.Tests
             Plugin.CfgProgression.Value = false;
             world.Run("spawn gd_king 1 0 5");
             Creature("gd_king").Damage(new HitData { m_damage = 5000f });
-            var guilds = JsonDocument.Parse(Api.StatusJson()).RootElement.GetProperty("guilds");
-            Assert.Equal(new[] { 1, 0 }, guilds.EnumerateArray().Select(g => g.GetProperty("bosses").GetInt32()));
+            var bosses = JsonDocument.Parse(Api.StatusJson()).RootElement.GetProperty("guilds").EnumerateArray()
+                .ToDictionary(g => g.GetProperty("name").GetString(), g => g.GetProperty("bosses").GetInt32());
+            Assert.Equal((1, 0), (bosses["Near Ones"], bosses["Far Ones"]));
         }
 
         // Job 33: guild news reaches the webhook stand-in through its proxy with the markup gone; other kinds and addresses send nothing.
@@ -127,7 +128,7 @@ namespace GardeRio.Tests
         public void GuildNewsGoesToTheWebhook()
         {
             string cert = Path.GetTempFileName();
-            string dll = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Webhook", "bin", "Debug", "net10.0", "Webhook.dll");
+            string dll = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Webhook", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Webhook.dll");
             var lines = new ConcurrentQueue<string>();
             using var hook = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port 0 --cert " + cert) { RedirectStandardOutput = true });
             hook.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
