@@ -199,7 +199,7 @@ public static class Play
             {
                 Piece piece = Find(rest)?.GetComponent<Piece>();
                 if (piece == null) System.Console.WriteLine("[game] no " + rest);
-                else me.RemovePiece(piece);
+                else if (!me.RemovePiece(piece)) System.Console.WriteLine("[game] could not remove " + rest);
                 return true;
             }
             case "pvp": InventoryGui.instance.m_pvp.isOn = a[1] == "on"; return true;
@@ -270,7 +270,9 @@ public static class Play
                     System.Console.WriteLine("[screen] " + e.Text.Replace("\n", " / ") + "  " + ColorUtility.ToHtmlStringRGB(e.Color));
                     break;
                 case "button":
-                    System.Console.WriteLine("[screen] #" + ++button + " [" + (e.Text.Length > 0 ? e.Text : "swatch " + ColorUtility.ToHtmlStringRGB(e.Color)) + "]" + (e.Enabled ? "" : " (disabled)"));
+                    // A button without text is a swatch: the colour is the last texture drawn under it.
+                    var under = drawn.Take(i).LastOrDefault(t => t.Kind == "texture" && e.Rect.Contains(t.Rect.center));
+                    System.Console.WriteLine("[screen] #" + ++button + " [" + (e.Text.Length > 0 ? e.Text : "swatch " + ColorUtility.ToHtmlStringRGB((under ?? e).Color)) + "]" + (e.Enabled ? "" : " (disabled)"));
                     break;
                 case "field":
                     System.Console.WriteLine("[screen] field " + ++field + ": \"" + e.Text + "\"");
