@@ -131,15 +131,28 @@ namespace GardeRio.Tests
         internal ZDOID Character => new ZDOID(Uid, 1u);
 
         /// <summary>The character's state, as its owner sends it to the server.</summary>
-        internal void Move(Vector3 at, float health = 100f)
+        internal void Move(Vector3 at, float health = 100f, bool pvp = false)
         {
             At = at;
             var pkg = new ZPackage();
             pkg.Write(Character); pkg.Write("Player"); pkg.Write(Uid); pkg.Write(at); pkg.Write(++_revision);
-            pkg.Write(0);
+            pkg.Write(pvp ? 1 : 0);
+            if (pvp) { pkg.Write(ZDOVars.s_pvp); pkg.Write(1); }
             pkg.Write(1); pkg.Write(ZDOVars.s_playerID); pkg.Write(PlayerId);
             pkg.Write(2); pkg.Write(ZDOVars.s_health); pkg.Write(health); pkg.Write(ZDOVars.s_maxHealth); pkg.Write(100f);
             pkg.Write(1); pkg.Write(ZDOVars.s_playerName); pkg.Write(Name);
+            _rpc.Invoke("ZDOData", pkg);
+        }
+
+        /// <summary>A piece this player built (ints set on it as key, value, ...), owned now by the server's machine.</summary>
+        internal void Build(uint id, string prefab, Vector3 at, params int[] ints)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(new ZDOID(Uid, id)); pkg.Write(prefab); pkg.Write(_server); pkg.Write(at); pkg.Write(1);
+            pkg.Write(ints.Length / 2);
+            for (int i = 0; i + 1 < ints.Length; i += 2) { pkg.Write(ints[i]); pkg.Write(ints[i + 1]); }
+            pkg.Write(1); pkg.Write(ZDOVars.s_creator); pkg.Write(PlayerId);
+            pkg.Write(0); pkg.Write(0);
             _rpc.Invoke("ZDOData", pkg);
         }
 
