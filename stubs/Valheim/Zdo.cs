@@ -107,10 +107,11 @@ public class ZDOMan
 
     internal void MarkDirty(ZDO zdo) { if (_objects.ContainsKey(zdo.m_uid)) _dirty.Add(zdo); }
 
-    /// <summary>Sends what this machine changed: a client to the server, the server to every machine.</summary>
+    /// <summary>Sends what this machine changed: a client to the server, the server to every machine.
+    /// A client keeps its changes until its connection to the server is ready.</summary>
     internal void Update()
     {
-        if (_dirty.Count == 0) return;
+        if (_dirty.Count == 0 || (!ZNet.instance.IsServer() && ZNet.instance.GetServerPeer() == null)) return;
         var changed = _dirty.ToList();
         _dirty.Clear();
         foreach (ZDO zdo in changed)
