@@ -494,7 +494,7 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect)
         {
             if (image == null) return;
-            Note("texture", image.name, position);
+            Note("texture", Named(image), position);
         }
 
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) =>
@@ -503,8 +503,11 @@ namespace UnityEngine
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
         {
             if (image == null) return;
-            Note("texture", image.name, position);
+            Note("texture", Named(image), position);
         }
+
+        // A picture is noted by its name, or by its size when it has none.
+        private static string Named(Texture image) => image.name.Length > 0 ? image.name : image.width + "x" + image.height;
 
         // ---- windows and groups ----
 

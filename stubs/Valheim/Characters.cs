@@ -404,7 +404,7 @@ public class ObjectDB : MonoBehaviour
         AddItem("TrophyBoar", "$item_trophy_boar", true);
         foreach (string name in new[] { "Burning", "Poison", "Wet", "Rested", "Shelter", "CampFire", "Resting", "Cold" })
         {
-            var icon = new Texture2D(32, 32);
+            var icon = new Texture2D(32, 32) { name = name };
             m_StatusEffects.Add(new StatusEffect
             {
                 name = name, m_name = "$se_" + name.ToLowerInvariant() + "_name",

@@ -254,7 +254,7 @@ public static class Play
         System.Console.WriteLine("[status] effects: " + string.Join(", ", me.GetSEMan().GetStatusEffects().Select(s => s.name)));
     }
 
-    /// <summary>What the last GUI pass drew, then the game's bars on the HUD and the names over others.</summary>
+    /// <summary>What the last GUI pass drew (labels, buttons, fields, pictures), then the game's bars on the HUD and the names over others.</summary>
     static void Screen()
     {
         int button = 0, field = 0;
@@ -270,7 +270,12 @@ public static class Play
                     System.Console.WriteLine("[screen] " + e.Text.Replace("\n", " / ") + "  " + ColorUtility.ToHtmlStringRGB(e.Color));
                     break;
                 case "button":
-                    System.Console.WriteLine("[screen] #" + ++button + " [" + (e.Text.Length > 0 ? e.Text : "swatch " + ColorUtility.ToHtmlStringRGB(e.Color)) + "]" + (e.Enabled ? "" : " (disabled)"));
+                    System.Console.WriteLine("[screen] #" + ++button + " [" + (e.Text.Length > 0 ? e.Text : "swatch " + ColorUtility.ToHtmlStringRGB(Under(drawn, i))) + "]" + (e.Enabled ? "" : " (disabled)"));
+                    break;
+                case "texture":
+                    // Plain 1x1 fills (panels, bars) are left out; a shadowed picture is printed once, by its last pass.
+                    if (e.Text == "1x1" || i + 1 < drawn.Count && drawn[i + 1].Kind == "texture" && drawn[i + 1].Text == e.Text) continue;
+                    System.Console.WriteLine("[screen] picture " + e.Text + " at (" + Mathf.RoundToInt(e.Rect.center.x) + ", " + Mathf.RoundToInt(e.Rect.center.y) + ")  " + ColorUtility.ToHtmlStringRGB(e.Color));
                     break;
                 case "field":
                     System.Console.WriteLine("[screen] field " + ++field + ": \"" + e.Text + "\"");
@@ -285,6 +290,14 @@ public static class Play
             string over = EnemyHud.instance != null ? EnemyHud.instance.NameOver(c) : null;
             if (over != null) System.Console.WriteLine("[screen] name over " + c.GetHoverName() + ": " + over);
         }
+    }
+
+    /// <summary>The colour a button without text shows: the last picture drawn under it.</summary>
+    static Color Under(List<GuiRecord.Entry> drawn, int i)
+    {
+        for (int j = i - 1; j >= 0; j--)
+            if (drawn[j].Kind == "texture" && drawn[i].Rect.Contains(drawn[j].Rect.center)) return drawn[j].Color;
+        return drawn[i].Color;
     }
 
     static void Map()

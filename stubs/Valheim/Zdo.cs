@@ -110,7 +110,8 @@ public class ZDOMan
     /// <summary>Sends what this machine changed: a client to the server, the server to every machine.</summary>
     internal void Update()
     {
-        if (_dirty.Count == 0) return;
+        // A client keeps its changes until the server has answered, so none is lost before that.
+        if (_dirty.Count == 0 || ZNet.instance.GetServerPeer() == null && !ZNet.instance.IsServer()) return;
         var changed = _dirty.ToList();
         _dirty.Clear();
         foreach (ZDO zdo in changed)
