@@ -27,10 +27,28 @@ namespace GardeRio.Tests
             Paths.ConfigPath = Path.Combine(Dir, "BepInEx", "config");
             Directory.CreateDirectory(Paths.ConfigPath);
             if (config != null) File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), config);
-            Engine.Reset();
-            new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-            Play.Start(mode, name, "127.0.0.1", 0, "World" + Guid.NewGuid().ToString("N").Substring(0, 6), "English");
-            Frames(3);
+            _start = () =>
+            {
+                Engine.Reset();
+                new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+                Play.Start(mode, name, "127.0.0.1", 0, _world, "English");
+                Frames(3);
+            };
+            _start();
+        }
+
+        readonly string _world = "World" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        readonly Action _start;
+
+        /// <summary>Quits the game (the server writes what it keeps), runs what happens meanwhile, and starts it again on the same world.</summary>
+        internal void Restart(Action meanwhile = null)
+        {
+            Play.Run("quit");
+            foreach (var r in Remotes) r.Dispose();
+            Remotes.Clear();
+            new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+            meanwhile?.Invoke();
+            _start();
         }
 
         internal int Port => ZNet.instance.GetPort();
