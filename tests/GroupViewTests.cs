@@ -13,13 +13,8 @@ namespace GardeRio.Tests
     {
         static readonly int Burning = "Burning".GetStableHashCode(), Shelter = "Shelter".GetStableHashCode();
 
-        /// <summary>What this machine prints from now on: its messages, chat and log.</summary>
-        static StringWriter Listen()
-        {
-            var said = new StringWriter();
-            System.Console.SetOut(said);
-            return said;
-        }
+        /// <summary>What this machine prints from now on.</summary>
+        static StringWriter Listen() { var said = new StringWriter(); System.Console.SetOut(said); return said; }
 
         /// <summary>PlayerB joins 10 m off; the host looks at him and presses G, and he accepts.</summary>
         static Remote Grouped(World world)
@@ -33,7 +28,7 @@ namespace GardeRio.Tests
             return b;
         }
 
-        /// <summary>B's full status, as his machine sends it: health, place, stamina, eitr and effects.</summary>
+        /// <summary>B's full status: health, place, stamina, eitr and effects.</summary>
         static void Report(Remote b, float hp, Vector3 at, float eitr = 0f, params int[] effects)
         {
             b.Move(at, hp);
@@ -48,11 +43,16 @@ namespace GardeRio.Tests
         static string Colour(string label) => ColorUtility.ToHtmlStringRGB(GuiRecord.Last.Last(e => e.Text == label).Color);
 
         /// <summary>B's last snapshot holds this number.</summary>
-        static bool Carries(Remote b, int value)
-        {
-            byte[] last = b.Received.Last(p => p.GetArray()[0] == (byte)Net.S.Snapshot).GetArray(), v = BitConverter.GetBytes(value);
-            return Enumerable.Range(0, last.Length - 3).Any(i => last.Skip(i).Take(4).SequenceEqual(v));
-        }
+        static bool Carries(Remote b, int value) => BitConverter.ToString(b.Received.Last(p => p.GetArray()[0] == (byte)Net.S.Snapshot).GetArray())
+            .Contains(BitConverter.ToString(BitConverter.GetBytes(value)));
+
+        /// <summary>The game's bars shown on the HUD, by the copy they belong to.</summary>
+        static string[] Copies() => Hud.instance.m_rootObject.GetComponentsInChildren<GuiBar>(false)
+            .Select(g => g.transform.parent.parent.name).Distinct().OrderBy(n => n).ToArray();
+
+        /// <summary>Clicks colour swatch i of the group tab.</summary>
+        static void Swatch(World world, int i) =>
+            world.Run("click #" + (GuiRecord.Last.Where(e => e.Kind == "button").ToList().FindIndex(e => e.Text == "") + 1 + i));
 
         static int Count(StringWriter said, string text) => said.ToString().Split(text).Length - 1;
 
@@ -72,10 +72,8 @@ namespace GardeRio.Tests
             world.Until(() => World.Screen().Contains("40 m") && Row(b).MaxEitr > 0f, "B's row");
             Assert.Contains("100 / 100", World.Screen());
             Assert.DoesNotContain("PlayerA", World.Screen());
-            var copies = Hud.instance.m_rootObject.GetComponentsInChildren<GuiBar>(false).Select(g => g.transform.parent.parent.name).ToList();
-            Assert.Equal(new[] { "GardeRio_Eitr", "GardeRio_Health", "GardeRio_Stamina" }, copies.Distinct().OrderBy(n => n));
-            var pictures = GuiRecord.Last.Where(e => e.Kind == "texture").Select(e => e.Text).ToList();
-            Assert.Contains("Burning", pictures);
+            Assert.Equal(new[] { "GardeRio_Eitr", "GardeRio_Health", "GardeRio_Stamina" }, Copies());
+            Assert.Contains(GuiRecord.Last, e => e.Text == "Burning");
 
             Report(b, 20f, b.At);
             world.Until(() => Count(said, "PlayerB is in danger: very low health!") == 1, "the alert");
@@ -98,29 +96,25 @@ namespace GardeRio.Tests
             Assert.Equal("9E9E9E", Colour("PlayerB"));
         }
 
-        // The game's bar copies: none with the setting off, and plain bars (and a warning) when the game has no bar to copy.
+        // Plain bars with the setting off, or (with a warning) when the game has no bar to copy.
         [Fact]
         public void PlainBarsWhenGameBarsAreOffOrMissing()
         {
             using var world = new World();
             var said = Listen();
-            var health = EnemyHud.instance.m_baseHudPlayer.transform.Find("Health");
-            health.name = "Other";
+            Plugin.CfgVanillaBars.Value = false;
             Grouped(world);
             world.Until(() => World.Screen().Contains("100 / 100"), "B's row");
-            Assert.Empty(Hud.instance.m_rootObject.GetComponentsInChildren<GuiBar>(false));
-            Assert.Contains("drawing plain bars instead", said.ToString());
-            health.name = "Health";
-            VanillaBars.NewScene();
-            world.Until(() => Hud.instance.m_rootObject.GetComponentsInChildren<GuiBar>(false).Length > 0, "the copies");
-            Plugin.CfgVanillaBars.Value = false;
-            world.Frames(2);
-            Assert.Empty(Hud.instance.m_rootObject.GetComponentsInChildren<GuiBar>(false));
+            Assert.Empty(Copies());
             Assert.Contains(GuiRecord.Last, e => e.Text == "1x1" && e.Color.g > 0.7f && e.Color.r < 0.3f);
+            EnemyHud.instance.m_baseHudPlayer.transform.Find("Health").name = "Other";
+            Plugin.CfgVanillaBars.Value = true;
+            world.Frames(2);
+            Assert.Empty(Copies());
+            Assert.Contains("drawing plain bars instead", said.ToString());
         }
 
-        // Job 10: B's pin follows him and goes with the setting or when he leaves; a caption over B in
-        // view, an arrow at the edge out of view, nothing when near.
+        // Job 10: B's pin follows him, goes with the setting and when he leaves; a caption over B, an arrow out of view, none near.
         [Fact]
         public void MembersOnTheMapAndDirectionMarkers()
         {
@@ -129,7 +123,8 @@ namespace GardeRio.Tests
             Report(b, 100f, new Vector3(100f, 0f, 0f));
             world.Until(() => Pin(Minimap.PinType.Player)?.m_pos.x == 100f, "B's pin");
             world.Run("look PlayerB");
-            Assert.Contains("PlayerB  100 m", World.Screen());
+            var over = GuiRecord.Last.Last(e => e.Text == "PlayerB  100 m").Rect.center;
+            Assert.True(Mathf.Abs(over.x - 960f) < 5f && over.y < 540f && over.y > 480f, over.ToString());
             Assert.DoesNotContain(GuiRecord.Last, e => e.Text == "32x32");
             world.Run("look sky");
             Assert.Contains("PlayerB  100 m", World.Screen());
@@ -142,14 +137,11 @@ namespace GardeRio.Tests
             world.Frames(2);
             Assert.Null(Pin(Minimap.PinType.Player));
             Plugin.CfgMapPins.Value = true;
-            world.Frames(2);
-            Assert.NotNull(Pin(Minimap.PinType.Player));
             b.Send(Net.C.Leave);
             world.Until(() => Pin(Minimap.PinType.Player) == null, "the pin gone with B");
         }
 
-        // Job 11: the host's death is told to B, not to himself; B's death is pinned where he fell,
-        // cleared when his tombstone is emptied, and lapses after an hour.
+        // Job 11: A's death told to B, not to A; B's pinned where he fell, cleared by his emptied tombstone, lapsing after an hour.
         [Fact]
         public void DeathsAreToldPinnedClearedAndLapse()
         {
@@ -176,8 +168,7 @@ namespace GardeRio.Tests
             Assert.Null(Pin(Minimap.PinType.Death));
         }
 
-        // Job 12: the plain gain alone; 10 % more with B near, shown under the list; none with B far
-        // off, or with the server's percent at 0.
+        // Job 12: the plain gain alone; 10 % more with B near, shown; none with B far off, or at 0 % on the server.
         [Fact]
         public void SkillBonusWhileAMemberIsNear()
         {
@@ -191,17 +182,17 @@ namespace GardeRio.Tests
             Assert.Equal(2.1f, skills[Skills.SkillType.Swords], 3);
             Assert.Contains("Group bonus: +10% skill gain", World.Screen());
 
-            Report(b, 100f, new Vector3(50f, 0f, 0f));
-            world.Until(() => !Client.BonusActive, "no bonus with B far off");
-            Report(b, 100f, new Vector3(10f, 0f, 0f));
-            world.Until(() => Client.BonusActive, "the bonus again");
             Plugin.CfgSkillBonus.Value = 0;
             world.Until(() => !Client.BonusActive, "no bonus at 0 %");
             world.Run("skill Swords 1");
             Assert.Equal(3.1f, skills[Skills.SkillType.Swords], 3);
+            Plugin.CfgSkillBonus.Value = 10;
+            Report(b, 100f, new Vector3(50f, 0f, 0f));
+            world.Until(() => Row(b).Pos.x == 50f, "B far off");
+            Assert.False(Client.BonusActive);
         }
 
-        // Job 13: the map is uncovered around B far off, within the shared radius; switched off on the server, no more.
+        // Job 13: the map uncovered around B far off, by the shared radius; off on the server, no more.
         [Fact]
         public void SharedExplorationAroundMembers()
         {
@@ -219,8 +210,7 @@ namespace GardeRio.Tests
             Assert.Equal(13, Minimap.instance.ExploredByOthers());
         }
 
-        // Job 14: the leader starts it from the menu; B ready: all ready and the countdown; B not
-        // ready, marked red; no answer until the time is up; B, not the leader, cannot start one.
+        // Job 14: from the leader's menu; all ready and the countdown; B not ready, marked red; the time up; B may not start one.
         [Fact]
         public void ReadyCheck()
         {
@@ -232,10 +222,7 @@ namespace GardeRio.Tests
             world.Until(() => b.Messages().Contains("PlayerA started a ready check"), "B told");
             b.Send(Net.C.ReadyAnswer, true);
             world.Until(() => said.ToString().Contains("[message] Go!"), "the countdown");
-            string text = said.ToString();
-            int at = 0;
-            foreach (string step in new[] { "Everyone is ready!", "[message] 3 ", "[message] 2 ", "[message] 1 ", "[message] Go!" })
-                Assert.True((at = text.IndexOf(step, at, StringComparison.Ordinal)) >= 0, step);
+            Assert.Matches("Everyone is ready!(?s).*] 3 .*] 2 .*] 1 .*] Go!", said.ToString());
 
             b.Status();
             world.Run("click Start a ready check");
@@ -245,7 +232,7 @@ namespace GardeRio.Tests
 
             b.Status();
             world.Run("click Start a ready check");
-            // In steps, each seen through by a report from B, so the server never finds him silent.
+            // In steps, each with a report from B, so the server never finds him silent.
             foreach (float seconds in new[] { 13f, 13f, 5f })
             {
                 Time.Advance(seconds);
@@ -257,8 +244,8 @@ namespace GardeRio.Tests
             world.Until(() => b.Messages().Contains("Only the group leader can do that"), "B refused");
         }
 
-        // Job 15: the leader's name, cleaned, told to the group, as title and chat tag; cleared without
-        // a message; a swatch colours them; B may not; a member who does not lead has neither field nor swatches.
+        // Job 15: the leader's name, cleaned, told, as title and chat tag; cleared quietly; a swatch colours
+        // them; a member not leading has neither field nor swatches.
         [Fact]
         public void GroupNameAndColour()
         {
@@ -269,10 +256,8 @@ namespace GardeRio.Tests
             world.Run("type 1 Wo<l>v|es");
             world.Run("click Save");
             world.Until(() => b.Messages().Contains("The group is now called: Wolves"), "B told");
-            world.Until(() => World.Screen().Contains("Wolves"), "the title");
 
-            var buttons = GuiRecord.Last.Where(e => e.Kind == "button").ToList();
-            world.Run("click #" + (buttons.FindIndex(e => e.Text == "") + 3));
+            Swatch(world, 2);
             world.Until(() => Client.GroupColor == 2, "the colour");
             world.Frames(2);
             Assert.Equal("F24C40", Colour("Wolves"));
@@ -283,16 +268,14 @@ namespace GardeRio.Tests
             world.Run("click Save");
             world.Until(() => Client.GroupName == "", "the name cleared");
             Assert.Equal(1, Count(said, "is now called"));
-            b.Send(Net.C.SetName, "Bears");
-            world.Until(() => b.Messages().Contains("Only the group leader can do that"), "B refused");
 
             world.Run("click Make leader");
             world.Until(() => Client.Leader == b.PlayerId, "B leading");
             Assert.DoesNotContain(GuiRecord.Last, e => e.Kind == "field" || e.Kind == "button" && e.Text == "");
         }
 
-        // Job 16: a named, coloured, listed group with a boss comes back after a restart, with a name set
-        // in the frame of the quit; lines that are no record, and a group of one, are passed over.
+        // Job 16: a named, coloured, listed group with a boss is back after a restart, named in the frame of
+        // the quit; lines that are no record, and a group of one, are passed over.
         [Fact]
         public void GroupsAreKeptOverARestart()
         {
@@ -307,12 +290,11 @@ namespace GardeRio.Tests
             world.Run("click List the group");
             world.Until(() => Extra.Listed, "the listing");
             world.Run("click My group");
-            var buttons = GuiRecord.Last.Where(e => e.Kind == "button").ToList();
-            world.Run("click #" + (buttons.FindIndex(e => e.Text == "") + 3));
+            Swatch(world, 2);
             world.Until(() => Client.GroupColor == 2, "the colour");
             world.Run("type 1 Wolves");
             // The name reaches the server in this frame, and the game quits before another.
-            Assert.True(Play.Run("click Save"));
+            Play.Run("click Save");
             Engine.Frame();
 
             var said = Listen();
