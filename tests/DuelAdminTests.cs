@@ -8,16 +8,6 @@ namespace GardeRio.Tests
 {
     public class DuelAdminTests
     {
-        /// <summary>What this machine prints (messages, log) while it lives.</summary>
-        sealed class Said : IDisposable
-        {
-            readonly StringWriter _text = new StringWriter();
-            readonly TextWriter _old = System.Console.Out;
-            internal Said() => System.Console.SetOut(_text);
-            public override string ToString() => _text.ToString();
-            public void Dispose() => System.Console.SetOut(_old);
-        }
-
         /// <summary>Opens the menu at a tab once the server's rules brought it (the menu keeps it for later tests).</summary>
         static void Tab(World world, string tab)
         {

@@ -84,13 +84,13 @@ namespace GardeRio.Tests
             world.Run("click Accept");
             world.Until(() => World.Screen().Contains("Members (2/6)"), "the new group");
             Assert.Contains("PlayerB  (leader)", World.Screen());
-            Assert.Contains("PlayerA joined the group", b.Messages());
+            world.Until(() => b.Messages().Contains("PlayerA joined the group"), "B told of the join");
 
             b.Send(Net.C.Invite, c.Uid);
             world.Until(() => InviteOn(c) == "PlayerB", "C's invitation");
             c.Send(Net.C.Respond, true);
             world.Until(() => World.Screen().Contains("Members (3/6)"), "the third member");
-            Assert.Contains("PlayerC joined the group", c.Messages());
+            world.Until(() => c.Messages().Contains("PlayerC joined the group"), "C told of the join");
         }
 
         // An invitation to a new group is void once its inviter has gone.
@@ -268,16 +268,6 @@ namespace GardeRio.Tests
             if (last == null) return null;
             last.ReadInt(); last.ReadBool(); last.ReadBool();
             return last.ReadBool() ? last.ReadString() : null;
-        }
-
-        /// <summary>What the game printed on this machine while the test ran.</summary>
-        sealed class Said : IDisposable
-        {
-            readonly StringWriter _out = new StringWriter();
-            readonly TextWriter _was = System.Console.Out;
-            internal Said() => System.Console.SetOut(_out);
-            internal bool Has(string text) => _out.ToString().Contains(text);
-            public void Dispose() => System.Console.SetOut(_was);
         }
     }
 }

@@ -13,8 +13,6 @@ namespace GardeRio.Tests
     {
         static readonly int Burning = "Burning".GetStableHashCode(), Shelter = "Shelter".GetStableHashCode();
 
-        /// <summary>What this machine prints from now on.</summary>
-        static StringWriter Listen() { var said = new StringWriter(); System.Console.SetOut(said); return said; }
 
         /// <summary>PlayerB joins 10 m off; the host looks at him and presses G, and he accepts.</summary>
         static Remote Grouped(World world)
@@ -54,7 +52,7 @@ namespace GardeRio.Tests
         static void Swatch(World world, int i) =>
             world.Run("click #" + (GuiRecord.Last.Where(e => e.Kind == "button").ToList().FindIndex(e => e.Text == "") + 1 + i));
 
-        static int Count(StringWriter said, string text) => said.ToString().Split(text).Length - 1;
+        static int Count(Said said, string text) => said.ToString().Split(text).Length - 1;
 
         // Job 9: B's row with the game's bar copies (eitr too) and icons, no quiet effects sent, the
         // flash and one message when low, none for a death; the leader gold, offline grey.
@@ -62,7 +60,7 @@ namespace GardeRio.Tests
         public void MemberListShowsRowsBarsIconsAndTheLowHealthAlert()
         {
             using var world = new World();
-            var said = Listen();
+            using var said = new Said();
             var b = Grouped(world);
             world.Run("effect Burning");
             world.Run("effect Shelter");
@@ -101,7 +99,7 @@ namespace GardeRio.Tests
         public void PlainBarsWhenGameBarsAreOffOrMissing()
         {
             using var world = new World();
-            var said = Listen();
+            using var said = new Said();
             Plugin.CfgVanillaBars.Value = false;
             Grouped(world);
             world.Until(() => World.Screen().Contains("100 / 100"), "B's row");
@@ -146,7 +144,7 @@ namespace GardeRio.Tests
         public void DeathsAreToldPinnedClearedAndLapse()
         {
             using var world = new World();
-            var said = Listen();
+            using var said = new Said();
             var b = Grouped(world);
             world.Run("die");
             world.Until(() => b.Messages().Contains("PlayerA died"), "B told");
@@ -215,7 +213,7 @@ namespace GardeRio.Tests
         public void ReadyCheck()
         {
             using var world = new World();
-            var said = Listen();
+            using var said = new Said();
             var b = Grouped(world);
             world.Run("press F6");
             world.Run("click Start a ready check");
@@ -250,7 +248,7 @@ namespace GardeRio.Tests
         public void GroupNameAndColour()
         {
             using var world = new World();
-            var said = Listen();
+            using var said = new Said();
             var b = Grouped(world);
             world.Run("press F6");
             world.Run("type 1 Wo<l>v|es");
@@ -297,7 +295,7 @@ namespace GardeRio.Tests
             Play.Run("click Save");
             Engine.Frame();
 
-            var said = Listen();
+            using var said = new Said();
             world.Restart(() =>
             {
                 string file = Directory.GetFiles(Path.Combine(Paths.ConfigPath, "GardeRio"), "*.groups.txt").Single();

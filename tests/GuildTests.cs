@@ -10,14 +10,11 @@ namespace GardeRio.Tests
     {
         readonly World world = new World();
         // What the host's game prints.
-        readonly TextWriter _console = System.Console.Out;
-        readonly StringWriter said = new StringWriter();
-
-        public GuildTests() => System.Console.SetOut(said);
+        readonly Said said = new Said();
 
         public void Dispose()
         {
-            System.Console.SetOut(_console);
+            said.Dispose();
             world.Dispose();
         }
 

@@ -17,14 +17,11 @@ namespace GardeRio.Tests
     public class ServerFeatureTests : IDisposable
     {
         // What the machine printed ([message], [drop], [log] ...) while the test ran.
-        readonly StringWriter _printed = new StringWriter();
-        readonly TextWriter _console = System.Console.Out;
-
-        public ServerFeatureTests() => System.Console.SetOut(_printed);
+        readonly Said _printed = new Said();
 
         public void Dispose()
         {
-            System.Console.SetOut(_console);
+            _printed.Dispose();
             RestartLanguages();
         }
 

@@ -10,12 +10,9 @@ namespace GardeRio.Tests
     public class TeleportMeterTests : IDisposable
     {
         // The message HUD prints what it shows; the host's lines are read from here.
-        readonly StringWriter _out = new StringWriter();
-        readonly TextWriter _console = System.Console.Out;
+        readonly Said _out = new Said();
 
-        public TeleportMeterTests() => System.Console.SetOut(_out);
-
-        public void Dispose() => System.Console.SetOut(_console);
+        public void Dispose() => _out.Dispose();
 
         bool Shown(string text) => _out.ToString().Contains("[message] " + text);
 

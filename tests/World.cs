@@ -102,6 +102,17 @@ namespace GardeRio.Tests
         }
     }
 
+    /// <summary>What the game printed on this machine while it is kept.</summary>
+    internal sealed class Said : IDisposable
+    {
+        readonly StringWriter _out = new StringWriter();
+        readonly TextWriter _was = System.Console.Out;
+        internal Said() => System.Console.SetOut(_out);
+        internal bool Has(string text) => _out.ToString().Contains(text);
+        public override string ToString() => _out.ToString();
+        public void Dispose() => System.Console.SetOut(_was);
+    }
+
     /// <summary>Another player's machine: it joins, shows its character and speaks the plug-in's messages.</summary>
     internal sealed class Remote : IDisposable
     {
