@@ -50,8 +50,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogMessage(object data) => Write("Message", data);
-        public void LogDebug(object data) => Write("Debug", data);
 
         private void Write(string level, object data) => System.Console.WriteLine("[log] " + level + ": " + SourceName + ": " + data);
     }
@@ -137,8 +135,6 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description) { _value = defaultValue; }
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -147,7 +143,6 @@ namespace BepInEx.Configuration
                 if (Description.AcceptableValues != null) value = (T)Description.AcceptableValues.Clamp(value);
                 if (Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.Save();
             }
         }

@@ -14,13 +14,9 @@ namespace UnityEngine
 
         public static float timeScale { get; set; } = 1f;
         public static float realtimeSinceStartup => (float)s_real;
-        public static double realtimeSinceStartupAsDouble => s_real;
         public static float unscaledTime => (float)s_real;
         public static float time => (float)s_scaled;
-        public static double timeAsDouble => s_scaled;
-        public static float unscaledDeltaTime => FrameLength;
         public static float deltaTime => FrameLength * timeScale;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; private set; }
 
         /// <summary>Stand-in only: moves the clock ahead (time by the seconds times timeScale).</summary>

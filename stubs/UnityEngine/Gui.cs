@@ -23,15 +23,11 @@ namespace UnityEngine
         public EventType rawType { get; private set; }
         public int button { get; set; }
         public int clickCount { get; set; }
-        public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public EventModifiers modifiers { get; set; }
         public Vector2 delta { get; set; }
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
         public bool control => (modifiers & EventModifiers.Control) != 0;
         public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
 
         // The pointer in screen pixels from the top left, before GUI.matrix and groups.
         internal Vector2 screenMouse;
@@ -183,10 +179,7 @@ namespace UnityEngine
 
     public sealed class GUISettings
     {
-        public bool doubleClickSelectsWord { get; set; } = true;
-        public bool tripleClickSelectsLine { get; set; } = true;
         public Color cursorColor { get; set; } = Color.white;
-        public float cursorFlashSpeed { get; set; } = -1f;
         public Color selectionColor { get; set; } = new Color(0.5f, 0.5f, 1f);
 
         internal GUISettings Copy() => (GUISettings)MemberwiseClone();
@@ -228,15 +221,6 @@ namespace UnityEngine
             if (name == "verticalscrollbar") s.fixedWidth = 15f;
             return s;
         }
-
-        public GUIStyle FindStyle(string styleName)
-        {
-            foreach (var s in AllStyles())
-                if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            return null;
-        }
-
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? GUIStyle.none;
 
         private IEnumerable<GUIStyle> AllStyles()
         {
@@ -292,20 +276,11 @@ namespace UnityEngine
         public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) =>
             (Vector2)GUI.matrix.inverse.MultiplyPoint(screenPoint) - GUI.Offset;
 
-        public static Rect GUIToScreenRect(Rect guiRect) => GUI.ToScreen(guiRect);
-
         /// <summary>Rotates the GUI around a pivot given in screen pixels (GUI.matrix is put after the rotation).</summary>
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
             var point = (Vector3)(pivotPoint + GUI.Offset);
             GUI.matrix = Matrix4x4.TRS(point, Quaternion.Euler(0f, 0f, angle), Vector3.one) *
-                         Matrix4x4.TRS(-point, Quaternion.identity, Vector3.one) * GUI.matrix;
-        }
-
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
-        {
-            var point = (Vector3)(pivotPoint + GUI.Offset);
-            GUI.matrix = Matrix4x4.TRS(point, Quaternion.identity, new Vector3(scale.x, scale.y, 1f)) *
                          Matrix4x4.TRS(-point, Quaternion.identity, Vector3.one) * GUI.matrix;
         }
 
@@ -542,20 +517,6 @@ namespace UnityEngine
         /// <summary>The stand-in has no pointer drags, so a window stays where it is.</summary>
         public static void DragWindow(Rect position) { }
         public static void DragWindow() { }
-        public static void BringWindowToFront(int windowID) { }
-        public static void FocusWindow(int windowID) { }
-
-        public static void BeginGroup(Rect position)
-        {
-            PushOffset(position.position);
-            GUILayout.PushWindow(position.width, position.height);
-        }
-
-        public static void EndGroup()
-        {
-            GUILayout.PopWindow();
-            PopOffset();
-        }
 
         // ---- focus ----
 
@@ -568,18 +529,6 @@ namespace UnityEngine
             if (id != 0) ControlNames[id] = s_nextControlName;
             s_nextControlName = null;
         }
-
-        /// <summary>Gives the keyboard to the named control; an unknown or empty name takes it away.</summary>
-        public static void FocusControl(string name)
-        {
-            GUIUtility.keyboardControl = 0;
-            if (string.IsNullOrEmpty(name)) return;
-            foreach (var pair in ControlNames)
-                if (pair.Value == name) { GUIUtility.keyboardControl = pair.Key; return; }
-        }
-
-        public static string GetNameOfFocusedControl() =>
-            ControlNames.TryGetValue(GUIUtility.keyboardControl, out var n) ? n : "";
     }
 
     /// <summary>
@@ -804,8 +753,6 @@ namespace UnityEngine
             g.cursor += pixels;
         }
 
-        public static void FlexibleSpace() { }
-
         // ---- controls ----
 
         public static void Label(string text, params GUILayoutOption[] options) => Label(GUIContent.Of(text), GUI.skin.label, options);
@@ -840,7 +787,6 @@ namespace UnityEngine
         public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption(GUILayoutOption.Kind.MinHeight, minHeight);
         public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption(GUILayoutOption.Kind.MaxHeight, maxHeight);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.StretchWidth, expand ? 1f : 0f);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.StretchHeight, expand ? 1f : 0f);
     }
 
     public static class GUILayoutUtility
@@ -861,7 +807,5 @@ namespace UnityEngine
             if (options != null) opts.AddRange(options);
             return GUILayout.GetRect(new Vector2(width, height), style, opts.ToArray(), null);
         }
-
-        public static Rect GetLastRect() => GUILayout.LastRect;
     }
 }

@@ -52,9 +52,6 @@ namespace UnityEngine
         /// <summary>What the last finished frame drew.</summary>
         public static List<Entry> Last { get; private set; } = new List<Entry>();
 
-        /// <summary>True while a click waits for the next frame.</summary>
-        public static bool ClickQueued { get { lock (Gate) return Clicks.Count > 0; } }
-
         /// <summary>The next frame's MouseDown pass clicks the first enabled button whose text contains the text (ignoring case).</summary>
         public static void QueueClick(string text)
         {

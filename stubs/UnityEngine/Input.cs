@@ -22,9 +22,6 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
 
         public static Vector2 mouseScrollDelta { get; set; }
-        public static bool anyKey { get { lock (Held) return Held.Count > 0 || Pressed.Count > 0; } }
-        public static bool anyKeyDown { get { lock (Held) return Down.Count > 0; } }
-        public static string inputString => "";
 
         // ---- stand-in extras ----
 
@@ -36,12 +33,6 @@ namespace UnityEngine
 
         /// <summary>Stand-in only: a held key comes up with the next frame.</summary>
         public static void Release(KeyCode key) { lock (Held) { HoldNext.Remove(key); ReleaseNext.Add(key); } }
-
-        /// <summary>Stand-in only: moves the pointer (pixels from the bottom left).</summary>
-        public static void SetMouse(float x, float y) => mousePosition = new Vector3(x, y, 0f);
-
-        /// <summary>Stand-in only: the value GetAxis gives for the name until set again.</summary>
-        public static void SetAxis(string axisName, float value) { lock (Held) Axes[axisName] = value; }
 
         // Called by the engine when a frame begins.
         internal static void BeginFrame()
@@ -103,11 +94,6 @@ namespace UnityEngine
         public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
 
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-
-        public static float GetAxis(string axisName) { lock (Held) return Axes.TryGetValue(axisName, out var v) ? v : 0f; }
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
 
         private static KeyCode Parse(string name)
         {

@@ -364,16 +364,6 @@ namespace UnityEngine
             return new Vector3(x, y, z);
         }
 
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
-            m00 * p.x + m01 * p.y + m02 * p.z + m03,
-            m10 * p.x + m11 * p.y + m12 * p.z + m13,
-            m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
-
         /// <summary>The inverse by Gauss-Jordan elimination; zero when the matrix cannot be inverted.</summary>
         public Matrix4x4 inverse
         {
@@ -404,17 +394,6 @@ namespace UnityEngine
                     }
                 }
                 return inv;
-            }
-        }
-
-        public bool isIdentity
-        {
-            get
-            {
-                for (int r = 0; r < 4; r++)
-                    for (int c = 0; c < 4; c++)
-                        if (this[r, c] != (r == c ? 1f : 0f)) return false;
-                return true;
             }
         }
 
@@ -477,13 +456,11 @@ namespace UnityEngine
 
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int i) => Math.Abs(i);
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
         // Unity rounds halves to the even number, as Math.Round does by default.
         public static float Round(float f) => (float)Math.Round(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Floor(float f) => (float)Math.Floor(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
@@ -499,7 +476,6 @@ namespace UnityEngine
         public static bool Approximately(float a, float b) =>
             Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
     }
 
     public struct Color : IEquatable<Color>
@@ -550,8 +526,6 @@ namespace UnityEngine
 
         public static string ToHtmlStringRGB(Color color) =>
             Byte(color.r).ToString("X2") + Byte(color.g).ToString("X2") + Byte(color.b).ToString("X2");
-
-        public static string ToHtmlStringRGBA(Color color) => ToHtmlStringRGB(color) + Byte(color.a).ToString("X2");
 
         /// <summary>Reads #RGB, #RGBA, #RRGGBB, #RRGGBBAA and a few colour names.</summary>
         public static bool TryParseHtmlString(string htmlString, out Color color)
@@ -624,9 +598,6 @@ namespace UnityEngine
         public bool Contains(Vector2 point) =>
             point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
         public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
-
-        public bool Overlaps(Rect other) =>
-            other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
         public static bool operator ==(Rect a, Rect b) => a.m_x == b.m_x && a.m_y == b.m_y && a.m_width == b.m_width && a.m_height == b.m_height;
         public static bool operator !=(Rect a, Rect b) => !(a == b);

@@ -74,8 +74,6 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
 
-        public static void DontDestroyOnLoad(Object target) { }
-
         private static void DestroyNow(Object obj)
         {
             if (IsNull(obj)) return;
@@ -591,7 +589,6 @@ namespace UnityEngine
             Console.Error.WriteLine($"{GetType().Name}.{method}: {e}");
 
         public void Invoke(string methodName, float time) => Call(methodName);
-        public void CancelInvoke() { }
 
         public static void print(object message) => Debug.Log(message);
     }
@@ -635,7 +632,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -673,9 +669,6 @@ namespace UnityEngine
         }
         public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
         private static float Divide(float a, float b) => b == 0f ? 0f : a / b;
 
         public Transform parent
@@ -712,9 +705,6 @@ namespace UnityEngine
             get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; }
         }
 
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
-
         /// <summary>A direct child by name; a path with '/' goes down several levels.</summary>
         public Transform Find(string n)
         {
@@ -732,14 +722,6 @@ namespace UnityEngine
             return t;
         }
 
-        public bool IsChildOf(Transform parent)
-        {
-            for (var t = this; t != null; t = t.m_parent) if (t == parent) return true;
-            return false;
-        }
-
-        public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
-
         public void SetSiblingIndex(int index)
         {
             if (m_parent == null) return;
@@ -749,13 +731,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() { if (m_parent != null) SetSiblingIndex(m_parent.m_children.Count); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
 
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
@@ -783,8 +758,6 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; }
-        public Vector2 offsetMin { get; set; }
-        public Vector2 offsetMax { get; set; }
 
         public Vector2 anchoredPosition
         {
@@ -807,15 +780,6 @@ namespace UnityEngine
             fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
             fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
             fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
-        }
-
-        public void GetLocalCorners(Vector3[] fourCornersArray)
-        {
-            var r = rect;
-            fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
-            fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
-            fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
-            fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
         }
     }
 }

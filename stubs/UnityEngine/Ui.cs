@@ -57,8 +57,6 @@ namespace UnityEngine.EventSystems
         }
 
         public GameObject currentSelectedGameObject { get; private set; }
-
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
     }
 }
 
@@ -68,7 +66,6 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public class MaskableGraphic : Graphic { }
@@ -79,7 +76,6 @@ namespace UnityEngine.UI
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
     public class Text : MaskableGraphic
@@ -91,7 +87,6 @@ namespace UnityEngine.UI
 
     public class Selectable : EventSystems.UIBehaviour
     {
-        public bool interactable { get; set; } = true;
     }
 
     /// <summary>A switch; setting isOn tells the listeners, SetIsOnWithoutNotify does not.</summary>

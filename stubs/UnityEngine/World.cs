@@ -9,18 +9,6 @@ namespace UnityEngine
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
-        public static bool isBatchMode => false;
-        public static string persistentDataPath =>
-            System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IronGate", "Valheim");
-        public static string dataPath => System.IO.Directory.GetCurrentDirectory();
-        public static string version => "0.0.0";
-        public static void Quit() { }
     }
 
     public static class Screen
@@ -42,26 +30,8 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 65f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
-
-        /// <summary>The camera tagged MainCamera, else the first enabled camera.</summary>
-        public static Camera main
-        {
-            get
-            {
-                Camera first = null;
-                foreach (var o in Object.Live)
-                {
-                    if (!(o is Camera c) || !c.isActiveAndEnabled) continue;
-                    if (c.gameObject.tag == "MainCamera") return c;
-                    if (first == null) first = c;
-                }
-                return first;
-            }
-        }
 
         /// <summary>
         /// A plain perspective projection onto the 1920x1080 screen: x and y in pixels from the
@@ -75,12 +45,6 @@ namespace UnityEngine
             float d = Math.Abs(depth) < 1e-6f ? (depth < 0f ? -1e-6f : 1e-6f) : depth;
             float focal = pixelHeight / 2f / (float)Math.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
             return new Vector3(pixelWidth / 2f + local.x * focal / d, pixelHeight / 2f + local.y * focal / d, depth);
-        }
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            var s = WorldToScreenPoint(position);
-            return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
         }
     }
 
@@ -120,7 +84,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
         public static bool queriesHitTriggers { get; set; } = true;
 
         /// <summary>Every active collider the ray meets within maxDistance, in no set order.</summary>
@@ -192,12 +155,6 @@ namespace UnityEngine
         public static int NameToLayer(string layerName) =>
             layerName != null && Layers.TryGetValue(layerName, out int layer) ? layer : -1;
 
-        public static string LayerToName(int layer)
-        {
-            foreach (var pair in Layers) if (pair.Value == layer) return pair.Key;
-            return "";
-        }
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -213,16 +170,11 @@ namespace UnityEngine
     // ---- textures, sprites, fonts ----
 
     public enum TextureFormat { ARGB32 = 5, RGB24 = 3, RGBA32 = 4 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-
     public class Texture : Object
     {
         protected int m_width, m_height;
         public virtual int width { get => m_width; set => m_width = value; }
         public virtual int height { get => m_height; set => m_height = value; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
     }
 
     /// <summary>Pixels kept in a Color array, row by row from the bottom.</summary>
@@ -262,10 +214,6 @@ namespace UnityEngine
             if (m_pixels.Length == 0) return;
             m_pixels[Index(x, y)] = color;
         }
-
-        public Color GetPixel(int x, int y) => m_pixels.Length == 0 ? Color.clear : m_pixels[Index(x, y)];
-
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
 
         public void SetPixels(Color[] colors)
         {
@@ -350,8 +298,6 @@ namespace UnityEngine
 
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public int sortingOrder { get; set; }
 
         public static void ForceUpdateCanvases() => forceUpdateCount++;
     }
@@ -367,14 +313,6 @@ namespace UnityEngine
             if (rect == null) { worldPoint = Vector3.zero; return false; }
             worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
             return true;
-        }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
-        {
-            var corners = new Vector3[4];
-            rect.GetWorldCorners(corners);
-            return screenPoint.x >= corners[0].x && screenPoint.x <= corners[2].x &&
-                   screenPoint.y >= corners[0].y && screenPoint.y <= corners[2].y;
         }
     }
 }

@@ -22,7 +22,6 @@ public class HitData
 
     public float GetTotalDamage() => m_damage;
     public void ApplyModifier(float multiplier) => m_damage *= multiplier;
-    public bool HaveAttacker() => !m_attacker.IsNone();
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
 
     public Character GetAttacker()
@@ -70,13 +69,11 @@ public class Character : MonoBehaviour, Hoverable
     public float GetHealth() => m_nview.GetZDO().GetFloat(ZDOVars.s_health);
     public float GetMaxHealth() => m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth);
     public void SetHealth(float health) => m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Clamp(health, 0f, GetMaxHealth()));
-    public void SetMaxHealth(float health) => m_nview.GetZDO().Set(ZDOVars.s_maxHealth, health);
     public float GetHealthPercentage() => GetMaxHealth() > 0f ? GetHealth() / GetMaxHealth() : 0f;
     public bool IsDead() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_dead);
     public bool IsPlayer() => this is Player;
     public bool IsTamed() => m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
     public int GetLevel() => m_nview != null && m_nview.GetZDO() != null ? Math.Max(1, m_nview.GetZDO().GetInt(ZDOVars.s_level, 1)) : 1;
-    public bool IsBoss() => m_boss;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * 1f;
     public Vector3 GetTopPoint() => transform.position + Vector3.up * 2f;
     public virtual bool IsPVPEnabled() => m_nview.GetZDO().GetBool(ZDOVars.s_pvp);

@@ -203,7 +203,6 @@ public class ZNetPeer
     public long m_uid;
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
-    public Vector3 m_refPos;
     public ZNetPeer(ZSocket socket, bool server) { m_socket = socket; m_rpc = new ZRpc(socket); }
     public bool IsReady() => m_uid != 0L;
 }

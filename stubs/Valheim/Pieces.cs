@@ -20,7 +20,6 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator) : 0L;
     public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
-    public void SetCreator(long uid) => m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
 }
 
 public class Container : MonoBehaviour, Hoverable
