@@ -60,6 +60,7 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
+        public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -74,6 +75,9 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
+
+        public override string ToDescriptionString() =>
+            "# Acceptable value range: From " + Convert.ToString(MinValue, CultureInfo.InvariantCulture) + " to " + Convert.ToString(MaxValue, CultureInfo.InvariantCulture);
     }
 
     public class ConfigDescription
@@ -204,6 +208,7 @@ namespace BepInEx.Configuration
                     foreach (string line in e.Description.Description.Split('\n')) text.AppendLine("## " + line.TrimEnd());
                     text.AppendLine("# Setting type: " + e.SettingType.Name);
                     text.AppendLine("# Default value: " + Convert.ToString(e.DefaultValue, CultureInfo.InvariantCulture));
+                    if (e.Description.AcceptableValues != null) text.AppendLine(e.Description.AcceptableValues.ToDescriptionString());
                     text.AppendLine(e.Definition.Key + " = " + e.GetSerializedValue()).AppendLine();
                 }
             }

@@ -171,6 +171,8 @@ public static class Play
                 me.Damage(hit);
                 return true;
             }
+            case "stamina": me.m_stamina = F(a[1]); me.m_maxStamina = F(a[2]); System.Console.WriteLine("[game] stamina " + a[1] + " / " + a[2]); return true;
+            case "eitr": me.m_eitr = F(a[1]); me.m_maxEitr = F(a[2]); System.Console.WriteLine("[game] eitr " + a[1] + " / " + a[2]); return true;
             case "die": me.Damage(new HitData { m_damage = me.GetHealth() + 1f, m_hitType = HitData.HitType.Self }); return true;
             case "loot":
             {
@@ -256,7 +258,7 @@ public static class Play
         System.Console.WriteLine("[status] others: " + string.Join(", ", Player.GetAllPlayers().Where(p => p != me).Select(p => p.GetPlayerName() + " " + Mathf.RoundToInt(Vector3.Distance(p.transform.position, me.transform.position)) + " m")));
     }
 
-    /// <summary>What the last GUI pass drew (labels, buttons, fields, pictures), then the game's bars on the HUD and the names over others.</summary>
+    /// <summary>What the last GUI pass drew (labels, buttons, fields, pictures, boxes), then the game's bars on the HUD and the names over others.</summary>
     static void Screen()
     {
         int button = 0, field = 0;
@@ -275,8 +277,13 @@ public static class Play
                     System.Console.WriteLine("[screen] #" + ++button + " [" + (e.Text.Length > 0 ? e.Text : "swatch " + ColorUtility.ToHtmlStringRGB(Under(drawn, i))) + "]" + (e.Enabled ? "" : " (disabled)"));
                     break;
                 case "texture":
-                    // Plain 1x1 fills (panels, bars) are left out; a shadowed picture is printed once, by its last pass.
-                    if (e.Text == "1x1" || i + 1 < drawn.Count && drawn[i + 1].Kind == "texture" && drawn[i + 1].Text == e.Text) continue;
+                    // A plain 1x1 fill (panel, bar) is a box; a shadowed picture is printed once, by its last pass.
+                    if (e.Text == "1x1")
+                    {
+                        System.Console.WriteLine("[screen] box " + Mathf.RoundToInt(e.Rect.width) + "x" + Mathf.RoundToInt(e.Rect.height) + " at (" + Mathf.RoundToInt(e.Rect.x) + ", " + Mathf.RoundToInt(e.Rect.y) + ")  " + ColorUtility.ToHtmlStringRGB(e.Color));
+                        continue;
+                    }
+                    if (i + 1 < drawn.Count && drawn[i + 1].Kind == "texture" && drawn[i + 1].Text == e.Text) continue;
                     System.Console.WriteLine("[screen] picture " + e.Text + " at (" + Mathf.RoundToInt(e.Rect.center.x) + ", " + Mathf.RoundToInt(e.Rect.center.y) + ")  " + ColorUtility.ToHtmlStringRGB(e.Color));
                     break;
                 case "field":
