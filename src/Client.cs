@@ -580,12 +580,12 @@ static class Client
         // An old server sends no mod list; then everyone counts as modded.
         ModUids.Clear();
         // ModListKnown is true exactly when bytes remain after the member rows.
-        if (!(ModListKnown = pkg.GetPos() < pkg.Size())) return;
+        if (!(ModListKnown = pkg.GetPos() < pkg.Size())) { Alerts.Check(); return; }
         var modded = pkg.ReadInt();
         for (var i = 0; i < modded && i < 256; i++) ModUids.Add(pkg.ReadLong());
 
         // The tail grows, and a snapshot from an older build simply stops where it knows.
-        if (pkg.GetPos() >= pkg.Size()) return;
+        if (pkg.GetPos() >= pkg.Size()) { Alerts.Check(); return; }
         var extra = pkg.ReadInt();
         for (var i = 0; i < extra && i < 32; i++)
         {
@@ -596,7 +596,7 @@ static class Client
             if (i < Members.Count) { Members[i].Stamina = stamina; Members[i].MaxStamina = maxStamina; }
         }
 
-        if (pkg.GetPos() >= pkg.Size()) return;
+        if (pkg.GetPos() >= pkg.Size()) { Alerts.Check(); return; }
         var moreEx = pkg.ReadInt();
         for (var i = 0; i < moreEx && i < 32; i++)
         {
