@@ -191,7 +191,7 @@ static class Client
         ReadySecondsLeft = 0f;
         ReadyBy = "";
         Extra.Reset();
-        Extra5.Reset();
+        GuildsAndDuels.Reset();
     }
 
     internal static void Tick()
@@ -638,7 +638,7 @@ static class Client
             }
             // Each is read only if bytes remain, and always in this order.
             if (pkg.GetPos() < pkg.Size()) Extra.Read(pkg);
-            if (pkg.GetPos() < pkg.Size()) Extra5.Read(pkg);
+            if (pkg.GetPos() < pkg.Size()) GuildsAndDuels.Read(pkg);
         }
 
         // Runs after every tail, so alerts see this snapshot's health.

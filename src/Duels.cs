@@ -97,18 +97,18 @@ namespace GardeRio
         /// <summary>With whom they are in a duel, by the roster - or not at all.</summary>
         internal static bool IsEnemy(long playerId)
         {
-            return Client.ServerPresent && Extra5.InDuel && Extra5.EnemyGroup != 0
-                   && Roster.GroupIdOf(playerId) == Extra5.EnemyGroup;
+            return Client.ServerPresent && GuildsAndDuels.InDuel && GuildsAndDuels.EnemyGroup != 0
+                   && Roster.GroupIdOf(playerId) == GuildsAndDuels.EnemyGroup;
         }
 
         internal static bool InArena(Vector3 position)
         {
-            if (!Client.ServerPresent || !Extra5.Arena) return false;
-            float dx = position.x - Extra5.ArenaCentre.x;
-            float dz = position.z - Extra5.ArenaCentre.z;
+            if (!Client.ServerPresent || !GuildsAndDuels.Arena) return false;
+            float dx = position.x - GuildsAndDuels.ArenaCentre.x;
+            float dz = position.z - GuildsAndDuels.ArenaCentre.z;
             // The test is flat, on x and z only, and squared to skip a square root. Radius 30 and
             // offsets 18 and 24 give 324 + 576 = 900, exactly on the edge, which counts as inside.
-            return dx * dx + dz * dz <= Extra5.ArenaRadius * Extra5.ArenaRadius;
+            return dx * dx + dz * dz <= GuildsAndDuels.ArenaRadius * GuildsAndDuels.ArenaRadius;
         }
 
         // ----------------------------------------------------------------- client
@@ -121,8 +121,8 @@ namespace GardeRio
             SyncPin();
 
             // Nothing is forced before the server's settings have arrived.
-            bool wanted = Client.ServerPresent && Extra5.Known
-                          && (Extra5.InDuel || InArena(me.transform.position));
+            bool wanted = Client.ServerPresent && GuildsAndDuels.Known
+                          && (GuildsAndDuels.InDuel || InArena(me.transform.position));
 
             Toggle toggle = InventoryGui.instance != null ? InventoryGui.instance.m_pvp : null;
 
@@ -159,7 +159,7 @@ namespace GardeRio
             // rather than removed.
             if (_map != map) { _pin = null; _map = map; }
 
-            bool wanted = Client.ServerPresent && Extra5.Arena;
+            bool wanted = Client.ServerPresent && GuildsAndDuels.Arena;
             if (!wanted)
             {
                 if (_pin != null) map.RemovePin(_pin);
@@ -169,9 +169,9 @@ namespace GardeRio
 
             // The pin is added once. Later ticks only move it to the current centre.
             if (_pin == null)
-                _pin = map.AddPin(Extra5.ArenaCentre, Minimap.PinType.Icon3, Strings.T("arena"), false, false, 0L, default(PlatformUserID));
+                _pin = map.AddPin(GuildsAndDuels.ArenaCentre, Minimap.PinType.Icon3, Strings.T("arena"), false, false, 0L, default(PlatformUserID));
             else
-                _pin.m_pos = Extra5.ArenaCentre;
+                _pin.m_pos = GuildsAndDuels.ArenaCentre;
         }
     }
 }

@@ -131,7 +131,7 @@ namespace GardeRio
         {
             if (!Plugin.CfgEnabled.Value) return;
             // Membership is taken from the server's settings broadcast, not from InGuild.
-            if (!Client.ServerPresent || Extra5.GuildId == 0)
+            if (!Client.ServerPresent || GuildsAndDuels.GuildId == 0)
             {
                 Vault.Tell(Strings.T("guild_none"));
                 return;
@@ -151,10 +151,10 @@ namespace GardeRio
         internal static void ShowChat(string from, string text)
         {
             // A colour of 0 or below falls back to a fixed light blue.
-            string color = Extra5.GuildColor > 0 ? Palette.Hex(Extra5.GuildColor) : "#7DC8FF";
+            string color = GuildsAndDuels.GuildColor > 0 ? Palette.Hex(GuildsAndDuels.GuildColor) : "#7DC8FF";
             // Angle brackets are stripped from tag, sender and text so none of them can open or
             // close rich-text tags inside the colour markup.
-            string tag = (Extra5.GuildTag ?? "").Replace("<", "").Replace(">", "");
+            string tag = (GuildsAndDuels.GuildTag ?? "").Replace("<", "").Replace(">", "");
             GroupChat.Line("<color=" + color + ">[" + tag + "] "
                            + (from ?? "").Replace("<", "").Replace(">", "") + "</color>: "
                            + (text ?? "").Replace("<", "").Replace(">", ""));

@@ -53,7 +53,7 @@ namespace GardeRio
 
                 long a = attacker.GetPlayerID(), b = victim.GetPlayerID();
                 if (Roster.Same(a, b) && !Client.FriendlyFire) return false;
-                if (Roster.SameGuild(a, b) && !Extra5.GuildFriendlyFire && !Duels.IsEnemy(a)) return false;
+                if (Roster.SameGuild(a, b) && !GuildsAndDuels.GuildFriendlyFire && !Duels.IsEnemy(a)) return false;
                 return true;
             }
         }

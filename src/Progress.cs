@@ -34,7 +34,7 @@ namespace GardeRio
             }
 
             // A client sends only once a server is present and its settings have arrived.
-            if (!Client.ServerPresent || !Extra5.Known) return;
+            if (!Client.ServerPresent || !GuildsAndDuels.Known) return;
 
             ZPackage pkg = new ZPackage();
             pkg.Write((byte)Net.C.BossKill);

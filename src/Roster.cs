@@ -34,7 +34,7 @@ namespace GardeRio
 
         internal static bool GuildWards
         {
-            get { return OnServer ? Plugin.CfgGuildWards.Value : (Client.ServerPresent && Extra5.GuildWards); }
+            get { return OnServer ? Plugin.CfgGuildWards.Value : (Client.ServerPresent && GuildsAndDuels.GuildWards); }
         }
 
         internal static bool GuildsKnown

@@ -20,29 +20,29 @@ namespace GardeRio
         {
             // The server reads its own config and a client reads the broadcast, so both agree on
             // scaling.
-            get { return OnServer ? Plugin.CfgScaling.Value : Client.ServerPresent && Extra5.Scaling; }
+            get { return OnServer ? Plugin.CfgScaling.Value : Client.ServerPresent && GuildsAndDuels.Scaling; }
         }
 
         internal static float Health
         {
             // Server values are clamped to 0-200. Client values are taken as broadcast.
-            get { return OnServer ? Mathf.Clamp(Plugin.CfgScaleHealth.Value, 0f, 200f) : Extra5.ScaleHealth; }
+            get { return OnServer ? Mathf.Clamp(Plugin.CfgScaleHealth.Value, 0f, 200f) : GuildsAndDuels.ScaleHealth; }
         }
 
         internal static float Damage
         {
-            get { return OnServer ? Mathf.Clamp(Plugin.CfgScaleDamage.Value, 0f, 200f) : Extra5.ScaleDamage; }
+            get { return OnServer ? Mathf.Clamp(Plugin.CfgScaleDamage.Value, 0f, 200f) : GuildsAndDuels.ScaleDamage; }
         }
 
         internal static float Loot
         {
-            get { return OnServer ? Mathf.Clamp(Plugin.CfgScaleLoot.Value, 0f, 200f) : Extra5.ScaleLoot; }
+            get { return OnServer ? Mathf.Clamp(Plugin.CfgScaleLoot.Value, 0f, 200f) : GuildsAndDuels.ScaleLoot; }
         }
 
         private static float Range
         {
             // Range is clamped to 10-200 on the server.
-            get { return OnServer ? Mathf.Clamp(Plugin.CfgScaleRange.Value, 10f, 200f) : Extra5.ScaleRange; }
+            get { return OnServer ? Mathf.Clamp(Plugin.CfgScaleRange.Value, 10f, 200f) : GuildsAndDuels.ScaleRange; }
         }
 
         /// <summary>How many living members of the group, beyond the first, are within range of the spot.</summary>

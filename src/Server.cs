@@ -82,8 +82,8 @@ namespace GardeRio
             WentOffline.Clear();
             _groupsDirty = false;
 
-            Reset04();
-            Reset05();
+            ResetExtras();
+            ResetGuildsAndDuels();
             _nextId = 1;
             _loaded = false;
             _nextTick = 0f;
@@ -148,8 +148,8 @@ namespace GardeRio
                     ConcludeReady(readyGroup, false);
             }
 
-            Tick04(now);
-            Tick05(now);
+            TickExtras(now);
+            TickGuildsAndDuels(now);
 
             // Whatever changed since the last second is written to disk.
             Flush();
@@ -230,7 +230,7 @@ namespace GardeRio
                 case Net.C.SetName: OnSetName(member, pkg.ReadString()); break;
                 case Net.C.SetColor: OnSetColor(member, pkg.ReadInt()); break;
 
-                default: Handle04(member, op, pkg); break;
+                default: HandleExtras(member, op, pkg); break;
             }
         }
 
@@ -634,7 +634,7 @@ namespace GardeRio
                               && (!group.ReadyAnswers.TryGetValue(member, out byte ans) || ans != 1))
                 .Select(NameOf).ToList();
 
-            // Everyone ready starts a countdown of 3, which Tick05 sends once a second.
+            // Everyone ready starts a countdown of 3, which TickGuildsAndDuels sends once a second.
             if (holding.Count == 0) { TellGroup(group, "ready_all", ""); group.Countdown = 3; }
             else TellGroup(group, timedOut ? "ready_timeout" : "ready_not_all", string.Join(", ", holding));
         }
@@ -858,8 +858,8 @@ namespace GardeRio
                 }
 
             // Teleports, asks, marks, the meter and the finder; then guilds, duels and bosses.
-            WriteTail04(pkg, target, group);
-            WriteTail05(pkg, target, group);
+            WriteExtras(pkg, target, group);
+            WriteGuildsAndDuels(pkg, target, group);
 
             Net.ToClient(target.Uid, pkg);
         }
@@ -993,7 +993,7 @@ namespace GardeRio
 
                     // Lines that are neither N nor G are passed on; F and B lines need their group
                     // to exist already, which the order of writing ensures.
-                    Load04(parts);
+                    LoadExtras(parts);
                 }
 
                 Plugin.Log.LogInfo($"Loaded {Groups.Count} group(s) from {path}.");
@@ -1040,7 +1040,7 @@ namespace GardeRio
                 }
 
                 // Lines that refer to a group come after all groups, so they load once it exists.
-                foreach (Server.Group group in Groups.Values) Save04(lines, group);
+                foreach (Server.Group group in Groups.Values) SaveExtras(lines, group);
 
                 WriteSafely(path, lines.ToString());
             }
@@ -1261,7 +1261,7 @@ namespace GardeRio
 
         private static int _nextAskId = 1;
 
-        private static void Reset04()
+        private static void ResetExtras()
         {
             Asks.Clear();
             TeleportReadyAt.Clear();
@@ -1311,7 +1311,7 @@ namespace GardeRio
         /// Expires asks and trips, keeps the group marks current, and sends the roster to
         /// whoever has not had the latest one.
         /// </summary>
-        private static void Tick04(float now)
+        private static void TickExtras(float now)
         {
             foreach (KeyValuePair<long, Ask> ask in Asks.ToList())
                 if (ask.Value.Expires < now)
@@ -1371,8 +1371,8 @@ namespace GardeRio
             }
         }
 
-        /// <summary>Teleports, answers, marks, the meter and the finder; the rest goes on to Handle05.</summary>
-        private static void Handle04(Online me, Net.C op, ZPackage pkg)
+        /// <summary>Teleports, answers, marks, the meter and the finder; the rest goes on to HandleGuildsAndDuels.</summary>
+        private static void HandleExtras(Online me, Net.C op, ZPackage pkg)
         {
             switch (op)
             {
@@ -1393,7 +1393,7 @@ namespace GardeRio
                 case Net.C.FinderList:    OnFinderList(me); break;
                 case Net.C.FinderSet:     OnFinderSet(me, pkg.ReadBool(), pkg.ReadString()); break;
                 case Net.C.FinderJoin:    OnFinderJoin(me, pkg.ReadInt()); break;
-                default:                  Handle05(me, op, pkg); break;
+                default:                  HandleGuildsAndDuels(me, op, pkg); break;
             }
         }
 
@@ -1559,7 +1559,7 @@ namespace GardeRio
             position = marked.GetPosition();
 
             group.Marked = true;
-            // A character object carrying a player id marks a player; Tick04 then leaves its
+            // A character object carrying a player id marks a player; TickExtras then leaves its
             // position as first marked.
             group.MarkIsPlayer = marked.GetLong(ZDOVars.s_playerID, 0L) != 0;
             group.MarkId = id;
@@ -1755,7 +1755,7 @@ namespace GardeRio
             return cleaned.Length <= max ? cleaned : cleaned.Substring(0, max).Trim();
         }
 
-        private static void WriteTail04(ZPackage pkg, Online target, Group group)
+        private static void WriteExtras(ZPackage pkg, Online target, Group group)
         {
             pkg.Write(Plugin.CfgTeleport.Value);
             pkg.Write(Plugin.CfgTeleportAnyItems.Value);
@@ -1809,19 +1809,19 @@ namespace GardeRio
             }
         }
 
-        private static void Save04(System.Text.StringBuilder text, Group group)
+        private static void SaveExtras(System.Text.StringBuilder text, Group group)
         {
-            Save05(text, group);
+            SaveBosses(text, group);
             // An F line is written only when there is something to restore: a listing or a note.
             if (group.Listed || group.Note.Length > 0)
                 text.Append("F|").Append(group.Id).Append('|').Append(group.Listed ? 1 : 0).Append('|').Append(group.Note).Append('\n');
         }
 
-        private static void Load04(string[] parts)
+        private static void LoadExtras(string[] parts)
         {
             if (parts.Length >= 3 && parts[0] == "B")
             {
-                Load05(parts);
+                LoadBosses(parts);
                 return;
             }
 
@@ -1835,7 +1835,7 @@ namespace GardeRio
 
         // ---- Guilds ----------------------------------------------------------------------------
 
-        private static void Reset05()
+        private static void ResetGuildsAndDuels()
         {
             Guilds.Clear();
             GuildOf.Clear();
@@ -1968,7 +1968,7 @@ namespace GardeRio
         }
 
         /// <summary>Countdowns, duels that have run out or lost a side, and the status file.</summary>
-        private static void Tick05(float now)
+        private static void TickGuildsAndDuels(float now)
         {
             EnsureGuilds();
 
@@ -2009,7 +2009,7 @@ namespace GardeRio
         }
 
         /// <summary>Guilds, duels, the arena, bosses and administration.</summary>
-        private static void Handle05(Online me, Net.C op, ZPackage pkg)
+        private static void HandleGuildsAndDuels(Online me, Net.C op, ZPackage pkg)
         {
             EnsureGuilds();
 
@@ -2719,7 +2719,7 @@ namespace GardeRio
 
         // Guild and duel settings, monster scaling, the teleport cost, the player's guild, their
         // group's duel, the arena and the group's bosses.
-        private static void WriteTail05(ZPackage pkg, Online target, Group group)
+        private static void WriteGuildsAndDuels(ZPackage pkg, Online target, Group group)
         {
             EnsureGuilds();
 
@@ -2775,13 +2775,13 @@ namespace GardeRio
             pkg.Write(Plugin.CfgProgression.Value ? Mathf.Clamp(Plugin.CfgBossBonus.Value, 0, 20) : 0);
         }
 
-        private static void Save05(System.Text.StringBuilder text, Group group)
+        private static void SaveBosses(System.Text.StringBuilder text, Group group)
         {
             if (group.Bosses.Count > 0)
                 text.Append("B|").Append(group.Id).Append('|').Append(string.Join(",", group.Bosses)).Append('\n');
         }
 
-        private static void Load05(string[] parts)
+        private static void LoadBosses(string[] parts)
         {
             if (parts.Length >= 3 && parts[0] == "B" && int.TryParse(parts[1], out int slot)
                 && Groups.TryGetValue(slot, out Group group))

@@ -26,9 +26,9 @@ namespace GardeRio
         private static string CostName()
         {
             // No price is set, or the item is unknown to ObjectDB: travel is free.
-            if (Extra5.CostAmount <= 0 || string.IsNullOrEmpty(Extra5.CostItem) || ObjectDB.instance == null) return null;
+            if (GuildsAndDuels.CostAmount <= 0 || string.IsNullOrEmpty(GuildsAndDuels.CostItem) || ObjectDB.instance == null) return null;
 
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(Extra5.CostItem);
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(GuildsAndDuels.CostItem);
             ItemDrop item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             return item != null ? item.m_itemData.m_shared.m_name : null;
         }
@@ -37,13 +37,13 @@ namespace GardeRio
         internal static string CostText()
         {
             string name = CostName();
-            return name != null ? Extra5.CostAmount + " x " + Words.Game(name) : "";
+            return name != null ? GuildsAndDuels.CostAmount + " x " + Words.Game(name) : "";
         }
 
         private static bool CanPay(Player me)
         {
             string name = CostName();
-            if (name == null || me.GetInventory().CountItems(name) >= Extra5.CostAmount) return true;
+            if (name == null || me.GetInventory().CountItems(name) >= GuildsAndDuels.CostAmount) return true;
 
             if (MessageHud.instance != null)
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, Strings.T("teleport_cost_missing", CostText()));
@@ -54,7 +54,7 @@ namespace GardeRio
         private static void Pay(Player me)
         {
             string name = CostName();
-            if (name != null) me.GetInventory().RemoveItem(name, Extra5.CostAmount);
+            if (name != null) me.GetInventory().RemoveItem(name, GuildsAndDuels.CostAmount);
         }
 
         internal static void Ask(long memberId, bool summon)

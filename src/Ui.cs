@@ -1149,11 +1149,11 @@ namespace GardeRio
                 if (teleport && Teleports.CostText().Length > 0)
                     Label(Strings.T("teleport_cost", Teleports.CostText()));
 
-                if (Extra5.Bosses.Count > 0)
+                if (GuildsAndDuels.Bosses.Count > 0)
                 {
-                    var bosses = Strings.T("bosses_beaten", Extra5.Bosses.Count, Words.Bosses(Extra5.Bosses));
-                    if (Extra5.BossBonus > 0)
-                        bosses += "  " + Strings.T("boss_bonus", Extra5.Bosses.Count * Extra5.BossBonus);
+                    var bosses = Strings.T("bosses_beaten", GuildsAndDuels.Bosses.Count, Words.Bosses(GuildsAndDuels.Bosses));
+                    if (GuildsAndDuels.BossBonus > 0)
+                        bosses += "  " + Strings.T("boss_bonus", GuildsAndDuels.Bosses.Count * GuildsAndDuels.BossBonus);
                     Label(bosses);
                 }
 
@@ -1301,11 +1301,11 @@ namespace GardeRio
         {
             var tabs = new List<string> { "tab_group" };
             if (Extra.Known) tabs.Add("tab_finder");
-            if (Extra5.Known)
+            if (GuildsAndDuels.Known)
             {
                 tabs.Add("tab_guild");
                 tabs.Add("tab_duel");
-                if (Extra5.IsAdmin) tabs.Add("tab_admin");
+                if (GuildsAndDuels.IsAdmin) tabs.Add("tab_admin");
             }
             return tabs;
         }
@@ -1344,9 +1344,9 @@ namespace GardeRio
 
         private static void DrawDuel(float width)
         {
-            if (!Plugin.CfgDuelScore.Value || !Client.InGroup || !Extra5.InDuel) return;
-            var line = Strings.T("duel_hud", Extra5.MyScore, Extra5.TheirScore, Words.Title(Extra5.EnemyName),
-                Clock(Extra5.DuelSecondsLeft));
+            if (!Plugin.CfgDuelScore.Value || !Client.InGroup || !GuildsAndDuels.InDuel) return;
+            var line = Strings.T("duel_hud", GuildsAndDuels.MyScore, GuildsAndDuels.TheirScore, Words.Title(GuildsAndDuels.EnemyName),
+                Clock(GuildsAndDuels.DuelSecondsLeft));
             var measure = Measure(line, _prompt).x + 60f;
             var box = new Rect((width - measure) / 2f, 92f, measure, 44f);
             Box(box);
@@ -1363,14 +1363,14 @@ namespace GardeRio
 
         private static void GuildTab()
         {
-            if (!Extra5.GuildsOn)
+            if (!GuildsAndDuels.GuildsOn)
             {
                 Label(Strings.T("guild_off"));
                 return;
             }
             Guilds.RequestInfo();
 
-            if (Extra5.GuildId == 0)
+            if (GuildsAndDuels.GuildId == 0)
             {
                 Label(Strings.T("guild_none"));
                 Divider();
@@ -1390,8 +1390,8 @@ namespace GardeRio
                 return;
             }
 
-            var rank = Extra5.GuildRank;
-            Head(Extra5.GuildName + "  [" + Extra5.GuildTag + "]   " + Strings.T("members", Guilds.Members.Count, Guilds.Max));
+            var rank = GuildsAndDuels.GuildRank;
+            Head(GuildsAndDuels.GuildName + "  [" + GuildsAndDuels.GuildTag + "]   " + Strings.T("members", Guilds.Members.Count, Guilds.Max));
             if (Guilds.Bosses.Count > 0)
                 Label(Strings.T("bosses_beaten", Guilds.Bosses.Count, Words.Bosses(Guilds.Bosses)));
 
@@ -1432,7 +1432,7 @@ namespace GardeRio
                 Label(Strings.T("guild_color"), GUILayout.Width(110f));
                 for (int i = 0; i < Palette.Colors.Length; i++)
                 {
-                    if (Swatch(Palette.Colors[i], i == Extra5.GuildColor)) Guilds.SetColor(i);
+                    if (Swatch(Palette.Colors[i], i == GuildsAndDuels.GuildColor)) Guilds.SetColor(i);
                 }
                 GUILayout.EndHorizontal();
             }
@@ -1475,19 +1475,19 @@ namespace GardeRio
 
         private static void DuelTab()
         {
-            if (!Extra5.DuelsOn)
+            if (!GuildsAndDuels.DuelsOn)
             {
                 Label(Strings.T("duel_off"));
                 return;
             }
 
             var me = Player.m_localPlayer;
-            if (Extra5.Arena && me != null)
+            if (GuildsAndDuels.Arena && me != null)
             {
-                var dx = me.transform.position.x - Extra5.ArenaCentre.x;
-                var dz = me.transform.position.z - Extra5.ArenaCentre.z;
+                var dx = me.transform.position.x - GuildsAndDuels.ArenaCentre.x;
+                var dz = me.transform.position.z - GuildsAndDuels.ArenaCentre.z;
                 // Distance is measured on the ground plane only; height does not count.
-                var outside = Mathf.Max(0f, Mathf.Sqrt(dx * dx + dz * dz) - Extra5.ArenaRadius);
+                var outside = Mathf.Max(0f, Mathf.Sqrt(dx * dx + dz * dz) - GuildsAndDuels.ArenaRadius);
                 Label(outside <= 0f ? Strings.T("arena_inside") : Strings.T("arena_info", Mathf.RoundToInt(outside)));
             }
             else
@@ -1496,11 +1496,11 @@ namespace GardeRio
             }
             Divider();
 
-            if (Extra5.InDuel)
+            if (GuildsAndDuels.InDuel)
             {
-                Label(Strings.T("duel_hud", Extra5.MyScore, Extra5.TheirScore, Words.Title(Extra5.EnemyName),
-                    Clock(Extra5.DuelSecondsLeft)));
-                if (Extra5.DuelTarget > 0) Label(Strings.T("duel_target", Extra5.DuelTarget));
+                Label(Strings.T("duel_hud", GuildsAndDuels.MyScore, GuildsAndDuels.TheirScore, Words.Title(GuildsAndDuels.EnemyName),
+                    Clock(GuildsAndDuels.DuelSecondsLeft)));
+                if (GuildsAndDuels.DuelTarget > 0) Label(Strings.T("duel_target", GuildsAndDuels.DuelTarget));
                 Label(Strings.T("duel_rules"));
                 if (Client.IsLeader && ConfirmButton("giveup", Strings.T("duel_give_up"), GUILayout.Width(250f)))
                     Duels.GiveUp();
@@ -1573,7 +1573,7 @@ namespace GardeRio
             GUILayout.EndScrollView();
 
             Divider();
-            Label(Strings.T(Extra5.Arena ? "admin_arena_set" : "admin_arena_none", Mathf.RoundToInt(Extra5.ArenaRadius)));
+            Label(Strings.T(GuildsAndDuels.Arena ? "admin_arena_set" : "admin_arena_none", Mathf.RoundToInt(GuildsAndDuels.ArenaRadius)));
             GUILayout.BeginHorizontal();
             Label(Strings.T("arena_radius"), GUILayout.Width(150f));
             _arenaRadius = Field(_arenaRadius ?? "", 4, GUILayout.Width(60f));
@@ -1587,7 +1587,7 @@ namespace GardeRio
                 if (float.TryParse(_arenaRadius, NumberStyles.Float, CultureInfo.InvariantCulture, out radius) && radius > 0f)
                     Admin.SetArena(radius);
             }
-            GUI.enabled = Extra5.Arena;
+            GUI.enabled = GuildsAndDuels.Arena;
             if (ConfirmButton("arena", Strings.T("arena_clear"), GUILayout.Width(150f))) Admin.SetArena(0f);
             GUI.enabled = true;
             GUILayout.EndHorizontal();

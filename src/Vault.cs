@@ -50,13 +50,13 @@ namespace GardeRio
             Player player = Player.m_localPlayer;
             if (player == null || !Plugin.CfgEnabled.Value) return;
 
-            if (!Client.ServerPresent || Extra5.GuildId == 0)
+            if (!Client.ServerPresent || GuildsAndDuels.GuildId == 0)
             {
                 Tell(Strings.T("guild_none"));
                 return;
             }
             // Rank 0 members may not set or clear vaults. Any higher rank may.
-            if (Extra5.GuildRank == 0)
+            if (GuildsAndDuels.GuildRank == 0)
             {
                 Tell(Strings.T("guild_no_rank"));
                 return;
@@ -70,7 +70,7 @@ namespace GardeRio
             if (container.IsInUse()) { Tell(Localization.instance != null ? Localization.instance.Localize("$msg_inuse") : "In use"); return; }
 
             int current = Of(container);
-            if (current == Extra5.GuildId)
+            if (current == GuildsAndDuels.GuildId)
             {
                 // Yours - so simply take it back off.
                 view.ClaimOwnership();
@@ -86,8 +86,8 @@ namespace GardeRio
             if (piece == null || !piece.IsCreator()) { Tell(Strings.T("vault_not_yours")); return; }
 
             view.ClaimOwnership();
-            view.GetZDO().Set(Key, Extra5.GuildId);
-            Tell(Strings.T("vault_set", Extra5.GuildName));
+            view.GetZDO().Set(Key, GuildsAndDuels.GuildId);
+            Tell(Strings.T("vault_set", GuildsAndDuels.GuildName));
         }
     }
 }

@@ -281,7 +281,7 @@ namespace GardeRio.Tests
             var b = Grouped(world);
             world.Run("spawn Eikthyr 1 0 5");
             world.Run("hit Eikthyr 1000");
-            world.Until(() => Extra5.Bosses.Count == 1, "the boss on the list");
+            world.Until(() => GuildsAndDuels.Bosses.Count == 1, "the boss on the list");
             world.Run("press F6");
             world.Run("click Find a group");
             world.Run("type 1 LF healer");
@@ -306,7 +306,7 @@ namespace GardeRio.Tests
             Assert.Contains("Loaded 1 group(s)", said.ToString());
             Assert.Equal(("Wolves", 2, Client.MyId), (Client.GroupName, Client.GroupColor, Client.Leader));
             Assert.Equal(("LF healer", true), (Extra.Note, Extra.Listed));
-            Assert.Equal(new[] { "$enemy_eikthyr" }, Extra5.Bosses);
+            Assert.Equal(new[] { "$enemy_eikthyr" }, GuildsAndDuels.Bosses);
         }
     }
 }

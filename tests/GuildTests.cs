@@ -29,7 +29,7 @@ namespace GardeRio.Tests
             Run("press F6");
             world.Until(() => World.Screen().Contains("[Guild]"), "the Guild tab");
             Run("click Guild", "type 1 " + name, "type 2 " + tag, "click Found a guild");
-            world.Until(() => Extra5.GuildId != 0, "the guild");
+            world.Until(() => GuildsAndDuels.GuildId != 0, "the guild");
             Close();
         }
 
@@ -61,7 +61,7 @@ namespace GardeRio.Tests
             Heard("You left the guild Wolf Pack");
             world.Until(() => World.Screen().Contains("You are not in a guild."), "no guild");
             Run("click Found a guild");
-            world.Until(() => Extra5.GuildId != 0, "the name free");
+            world.Until(() => GuildsAndDuels.GuildId != 0, "the name free");
             Close();
         }
 
@@ -154,7 +154,7 @@ namespace GardeRio.Tests
             b.Send(Net.C.GuildCreate, "Wolf Pack", "WOLF");
             b.Send(Net.C.GuildInvite, ZNet.GetUID());
             Accept();
-            world.Until(() => Extra5.GuildTag == "WOLF", "the guild");
+            world.Until(() => GuildsAndDuels.GuildTag == "WOLF", "the guild");
             Run("say /gu");
             Heard("[message] Usage: /gu your message");
             Run("say /gu hello");
@@ -163,7 +163,7 @@ namespace GardeRio.Tests
             world.Until(() => b.Received.Any(Line), "the line at B");
             Assert.DoesNotContain(c.Received, Line);
             b.Send(Net.C.GuildColor, 4);
-            world.Until(() => Extra5.GuildColor == 4, "the colour");
+            world.Until(() => GuildsAndDuels.GuildColor == 4, "the colour");
             world.Frames(15);
             Run("say /gu again");
             Heard("[chat] [WOLF] PlayerA: again  (#73E673)");
@@ -187,7 +187,7 @@ namespace GardeRio.Tests
             Heard("[game] could not remove chest");
             b.Send(Net.C.GuildInvite, ZNet.GetUID());
             Accept();
-            world.Until(() => Extra5.GuildId != 0, "the guild");
+            world.Until(() => GuildsAndDuels.GuildId != 0, "the guild");
             Run("open chest");
             Heard("[game] inventory open with Chest");
             Run("say /gvault");
@@ -307,7 +307,7 @@ namespace GardeRio.Tests
             b.Send(Net.C.DuelChallenge, Roster.GroupIdOf(c.PlayerId));
             Told(b, "Request sent to PlayerC");
             c.Send(Net.C.AskAnswer, true, 2);
-            world.Until(() => Extra5.InDuel, "the duel");
+            world.Until(() => GuildsAndDuels.InDuel, "the duel");
             Run("hurt 20 by PlayerC");
             Assert.Equal(60f, Health());
         }

@@ -6,7 +6,7 @@ namespace GardeRio
     /// <summary>
     /// Everything the server can say about its settings, this player's guild and their duel.
     /// </summary>
-    internal static class Extra5
+    internal static class GuildsAndDuels
     {
         /// <summary>
         /// Known stays false until the first settings package arrives; client checks wait on it
