@@ -478,7 +478,7 @@ static class Client
         // Shown at once rather than on the next snapshot.
         var me = Members.FirstOrDefault(m => m.Id == MyId);
         // Same codes as Member.Ready. The next snapshot replaces this with the server's value.
-        if (me != null) me.Ready = ready ? (byte)1 : (byte)2;
+        if (me != null) me.Ready = ready ? (byte)Answer.Ready : (byte)Answer.Declined;
     }
 
     internal static void SetGroupName(string name)
@@ -586,8 +586,8 @@ static class Client
 
         // The tail grows, and a snapshot from an older build simply stops where it knows.
         if (pkg.GetPos() >= pkg.Size()) { Alerts.Check(); return; }
-        var extra = pkg.ReadInt();
-        for (var i = 0; i < extra && i < 32; i++)
+        var staminaRows = pkg.ReadInt();
+        for (var i = 0; i < staminaRows && i < 32; i++)
         {
             var stamina = pkg.ReadSingle();
             var maxStamina = pkg.ReadSingle();
@@ -597,8 +597,8 @@ static class Client
         }
 
         if (pkg.GetPos() >= pkg.Size()) { Alerts.Check(); return; }
-        var moreEx = pkg.ReadInt();
-        for (var i = 0; i < moreEx && i < 32; i++)
+        var eitrRows = pkg.ReadInt();
+        for (var i = 0; i < eitrRows && i < 32; i++)
         {
             var eitr = pkg.ReadSingle();
             var maxEitr = pkg.ReadSingle();

@@ -950,13 +950,13 @@ namespace GardeRio
 
                     // Later fields are optional, so groups written by earlier builds still load.
                     if (parts.Length >= 4 && parts[0] == "G"
-                        && int.TryParse(parts[1], out int slot) && long.TryParse(parts[2], out long leaderId))
+                        && int.TryParse(parts[1], out int groupId) && long.TryParse(parts[2], out long leaderId))
                     {
                         // An id of 0 or below is never used. When an id appears twice, the first
                         // line wins.
-                        if (slot <= 0 || Groups.ContainsKey(slot)) continue;
+                        if (groupId <= 0 || Groups.ContainsKey(groupId)) continue;
 
-                        Group restored = new Group { Id = slot, Leader = leaderId };
+                        Group restored = new Group { Id = groupId, Leader = leaderId };
                         foreach (string raw in parts[3].Split(','))
                         {
                             if (restored.Members.Count >= 32) break;
@@ -964,7 +964,7 @@ namespace GardeRio
                             // ends up in two groups. At most 32 members are read per group.
                             if (!long.TryParse(raw, out long member) || GroupOf.ContainsKey(member)) continue;
                             restored.Members.Add(member);
-                            GroupOf[member] = slot;
+                            GroupOf[member] = groupId;
                         }
 
                         // A group left with fewer than two valid members is not restored, and the
@@ -984,10 +984,10 @@ namespace GardeRio
                         // that the rejoining brings back.
                         if (parts.Length >= 6) restored.Name = Clean(string.Join("|", parts.Skip(5)), 24);
 
-                        Groups[slot] = restored;
+                        Groups[groupId] = restored;
                         // Keeps new ids clear of every loaded one: loading ids 3 and 7 makes the
                         // next new group 8.
-                        _nextId = Math.Max(_nextId, slot + 1);
+                        _nextId = Math.Max(_nextId, groupId + 1);
                         continue;
                     }
 
@@ -1825,8 +1825,8 @@ namespace GardeRio
                 return;
             }
 
-            if (parts.Length < 3 || parts[0] != "F" || !int.TryParse(parts[1], out int slot)
-                || !Groups.TryGetValue(slot, out Group group)) return;
+            if (parts.Length < 3 || parts[0] != "F" || !int.TryParse(parts[1], out int groupId)
+                || !Groups.TryGetValue(groupId, out Group group)) return;
 
             group.Listed = parts[2] == "1";
             // Pieces of a note are rejoined with spaces, and the note is cleaned to 60 characters.
@@ -2668,12 +2668,12 @@ namespace GardeRio
                     break;
                 case 2:
                 {
-                    Group of = GroupFor(playerId);
-                    if (of != null)
+                    Group playerGroup = GroupFor(playerId);
+                    if (playerGroup != null)
                     {
-                        Plugin.Log.LogInfo($"Admin {me.Name} removed {NameOf(playerId)} from group {of.Id}.");
+                        Plugin.Log.LogInfo($"Admin {me.Name} removed {NameOf(playerId)} from group {playerGroup.Id}.");
                         // An admin removal is counted as a kick.
-                        Remove(of, playerId, true);
+                        Remove(playerGroup, playerId, true);
                     }
                     break;
                 }
@@ -2686,11 +2686,11 @@ namespace GardeRio
                     break;
                 case 4:
                 {
-                    Guild of = GuildFor(playerId);
-                    if (of != null)
+                    Guild playerGuild = GuildFor(playerId);
+                    if (playerGuild != null)
                     {
-                        Plugin.Log.LogInfo("Admin " + me.Name + " removed " + NameOf(playerId) + " from guild " + of.Name + ".");
-                        RemoveFromGuild(of, playerId, true);
+                        Plugin.Log.LogInfo("Admin " + me.Name + " removed " + NameOf(playerId) + " from guild " + playerGuild.Name + ".");
+                        RemoveFromGuild(playerGuild, playerId, true);
                     }
                     break;
                 }
@@ -2783,8 +2783,8 @@ namespace GardeRio
 
         private static void LoadBosses(string[] parts)
         {
-            if (parts.Length >= 3 && parts[0] == "B" && int.TryParse(parts[1], out int slot)
-                && Groups.TryGetValue(slot, out Group group))
+            if (parts.Length >= 3 && parts[0] == "B" && int.TryParse(parts[1], out int groupId)
+                && Groups.TryGetValue(groupId, out Group group))
                 foreach (string boss in parts[2].Split(','))
                     if (boss.Length > 0 && !group.Bosses.Contains(boss)) group.Bosses.Add(boss);
         }
@@ -2823,25 +2823,25 @@ namespace GardeRio
                     string[] parts = line.Split('|');
                     // The "I" line holds the next guild id itself, so reading it back makes the
                     // next guild take exactly that id.
-                    if (parts.Length == 2 && parts[0] == "I" && int.TryParse(parts[1], out int numbered))
+                    if (parts.Length == 2 && parts[0] == "I" && int.TryParse(parts[1], out int nextId))
                     {
-                        _nextGuildId = Math.Max(_nextGuildId, numbered);
+                        _nextGuildId = Math.Max(_nextGuildId, nextId);
                         continue;
                     }
                     if (parts.Length < 3) continue;
 
                     // A name is taken only where the groups file has not already given one.
-                    if (parts[0] == "N" && long.TryParse(parts[1], out long known))
-                    { if (!Names.ContainsKey(known)) Names[known] = Clean(string.Join("|", parts.Skip(2)), 64); continue; }
+                    if (parts[0] == "N" && long.TryParse(parts[1], out long playerId))
+                    { if (!Names.ContainsKey(playerId)) Names[playerId] = Clean(string.Join("|", parts.Skip(2)), 64); continue; }
 
                     // A guild: id, leader, colour, tag, name.
                     if (parts[0] == "U" && parts.Length >= 6 && int.TryParse(parts[1], out int guildId)
-                        && long.TryParse(parts[2], out long founder))
+                        && long.TryParse(parts[2], out long leaderId))
                     {
                         // A colour that fails to parse is read as 0.
                         int.TryParse(parts[3], out int colour);
                         if (guildId <= 0 || Guilds.ContainsKey(guildId)) continue;
-                        Guilds[guildId] = new Guild { Id = guildId, Leader = founder, Color = Mathf.Clamp(colour, 0, 7),
+                        Guilds[guildId] = new Guild { Id = guildId, Leader = leaderId, Color = Mathf.Clamp(colour, 0, 7),
                                                       Tag = Clean(parts[4], 8), Name = Clean(string.Join("|", parts.Skip(5)), 24) };
                         _nextGuildId = Math.Max(_nextGuildId, guildId + 1);
                         continue;
@@ -2854,12 +2854,12 @@ namespace GardeRio
                             continue;
                         }
                         {
-                            if (parts[0] == "O" && int.TryParse(parts[1], out int goid) && Guilds.TryGetValue(goid, out Guild g))
-                            { foreach (long o in Ids(parts[2])) g.Officers.Add(o); continue; }
+                            if (parts[0] == "O" && int.TryParse(parts[1], out int officersGuildId) && Guilds.TryGetValue(officersGuildId, out Guild officersGuild))
+                            { foreach (long o in Ids(parts[2])) officersGuild.Officers.Add(o); continue; }
                             {
-                                if (parts[0] == "K" && int.TryParse(parts[1], out int gbid) && Guilds.TryGetValue(gbid, out Guild b))
+                                if (parts[0] == "K" && int.TryParse(parts[1], out int bossesGuildId) && Guilds.TryGetValue(bossesGuildId, out Guild bossesGuild))
                                 {
-                                    foreach (string boss in parts[2].Split(',')) if (boss.Length > 0 && !b.Bosses.Contains(boss)) b.Bosses.Add(boss);
+                                    foreach (string boss in parts[2].Split(',')) if (boss.Length > 0 && !bossesGuild.Bosses.Contains(boss)) bossesGuild.Bosses.Add(boss);
                                 }
                                 else if (parts[0] == "A" && parts.Length >= 5
                                     && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float ax)
@@ -2932,7 +2932,7 @@ namespace GardeRio
                         .Append(_arenaRadius.ToString("R", CultureInfo.InvariantCulture)).Append('\n');
                 WriteSafely(path, text.ToString());
             }
-            catch (Exception save) { Plugin.Log.LogWarning($"Could not save the guilds: {save.Message}"); }
+            catch (Exception problem) { Plugin.Log.LogWarning($"Could not save the guilds: {problem.Message}"); }
         }
     }
 }
