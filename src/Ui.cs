@@ -137,11 +137,11 @@ namespace GardeRio
             // Measures how far apart two points 100 layout units apart land on screen. At a scale
             // of 1.5 the answer is about 150 when GUIToScreenPoint already includes the scale, and
             // about 100 when it answers in layout units.
-            var x = GUIUtility.GUIToScreenPoint(new Vector2(100f, 0f)).x - GUIUtility.GUIToScreenPoint(Vector2.zero).x;
+            var span = GUIUtility.GUIToScreenPoint(new Vector2(100f, 0f)).x - GUIUtility.GUIToScreenPoint(Vector2.zero).x;
             // Within 0.01 of a scale of 1 both readings look alike, so the point is taken as
             // unscaled. Multiplying the factor back in then changes nearly nothing.
             _screenPointScaled = Mathf.Abs(scale - 1f) > 0.01f
-                && Mathf.Abs(x - 100f * scale) < Mathf.Abs(x - 100f);
+                && Mathf.Abs(span - 100f * scale) < Mathf.Abs(span - 100f);
         }
 
         private static Font GameFont()
@@ -368,13 +368,13 @@ namespace GardeRio
                 var nameX = x;
                 if (!sample && Client.ReadyActive && m.Online)
                 {
-                    var answered = m.Ready == (byte)Client.Answer.Ready;
+                    var accepted = m.Ready == (byte)Client.Answer.Ready;
                     var declined = m.Ready == (byte)Client.Answer.Declined;
-                    var tri = answered ? new Color(0.3f, 0.85f, 0.3f)
+                    var readyColor = accepted ? new Color(0.3f, 0.85f, 0.3f)
                             : declined ? new Color(0.9f, 0.2f, 0.2f)
                             : Grey;
                     Fill(new Rect(x - 1f, y + 5f, 14f, 14f), Panel);
-                    Fill(new Rect(x + 1f, y + 7f, 10f, 10f), tri);
+                    Fill(new Rect(x + 1f, y + 7f, 10f, 10f), readyColor);
                     nameX = x + 18f;
                 }
                 Outlined(new Rect(nameX, y, 180f - (nameX - x), 24f), m.Name, _name, tint);
@@ -385,9 +385,9 @@ namespace GardeRio
                 Outlined(new Rect(x + 250f - 110f, y, 110f, 24f), dist, _right, m.Online ? Color.white : Grey);
 
                 var bar = new Rect(x, y + 25f, 250f, 14f);
-                var has = m.Online && m.MaxHp > 0f;
+                var hasHealth = m.Online && m.MaxHp > 0f;
                 // A member offline or with no maximum health gets an empty bar and no numbers.
-                var part = has ? Mathf.Clamp01(m.Hp / m.MaxHp) : 0f;
+                var part = hasHealth ? Mathf.Clamp01(m.Hp / m.MaxHp) : 0f;
                 var low = Alerts.IsLow(m);
                 // Goes from 0 to 1 and back every 0.8 seconds. Unscaled time keeps it going while
                 // the game is paused.
@@ -402,13 +402,13 @@ namespace GardeRio
                 else
                 {
                     Fill(bar, low ? new Color(0.9f, 0.1f, 0.1f, 0.35f + 0.55f * pulse) : Panel);
-                    if (has)
+                    if (hasHealth)
                     {
                         var color = Color.Lerp(new Color(0.85f, 0.18f, 0.15f), new Color(0.25f, 0.75f, 0.25f), part);
                         Fill(new Rect(bar.x + 1f, bar.y + 1f, (bar.width - 2f) * part, bar.height - 2f), color);
                     }
                 }
-                if (has) Outlined(bar, Mathf.CeilToInt(m.Hp) + " / " + Mathf.CeilToInt(m.MaxHp),
+                if (hasHealth) Outlined(bar, Mathf.CeilToInt(m.Hp) + " / " + Mathf.CeilToInt(m.MaxHp),
                     _bar, Color.white);
 
                 // Effects the member currently carries, to the bar's right at its own height.
@@ -613,12 +613,12 @@ namespace GardeRio
                 // The rotation is put in front of the already scaled matrix, so its pivot is given
                 // in screen pixels: the layout point times the scale.
                 GUIUtility.RotateAroundPivot(angle, at * scale);
-                var tone = GUI.color;
+                var oldColor = GUI.color;
                 GUI.color = new Color(0f, 0f, 0f, 0.7f);
                 GUI.DrawTexture(new Rect(at.x - 13f, at.y - 13f, 26f, 26f), Arrow());
                 GUI.color = tint;
                 GUI.DrawTexture(new Rect(at.x - 10f, at.y - 10f, 20f, 20f), Arrow());
-                GUI.color = tone;
+                GUI.color = oldColor;
                 // Restoring the matrix keeps the rotation from carrying over to the caption and to
                 // the next member's arrow.
                 GUI.matrix = matrix;
@@ -773,12 +773,12 @@ namespace GardeRio
         {
             var matrix = GUI.matrix;
             GUIUtility.RotateAroundPivot(degrees, at * scale);
-            var tone = GUI.color;
+            var oldColor = GUI.color;
             GUI.color = new Color(0f, 0f, 0f, 0.7f);
             GUI.DrawTexture(new Rect(at.x - size / 2f - 3f, at.y - size / 2f - 3f, size + 6f, size + 6f), Arrow());
             GUI.color = color;
             GUI.DrawTexture(new Rect(at.x - size / 2f, at.y - size / 2f, size, size), Arrow());
-            GUI.color = tone;
+            GUI.color = oldColor;
             GUI.matrix = matrix;
         }
 
@@ -1924,13 +1924,13 @@ namespace GardeRio
                 var hot = GUI.enabled && rect.Contains(Event.current.mousePosition);
                 // Disabled buttons are dimmed and semi-transparent. A pressed button is darker, a
                 // hovered or lit one is full bright, and the rest sit at 0.8.
-                var washMultiply = !GUI.enabled ? new Color(0.55f, 0.55f, 0.55f, 0.6f)
+                var shade = !GUI.enabled ? new Color(0.55f, 0.55f, 0.55f, 0.6f)
                                   : hot && Input.GetMouseButton(0) ? new Color(0.6f, 0.6f, 0.6f)
                                   : hot || lit ? Color.white : new Color(0.8f, 0.8f, 0.8f);
-                if (_buttonSprite != null) Sliced(rect, _buttonSprite, washMultiply);
+                if (_buttonSprite != null) Sliced(rect, _buttonSprite, shade);
                 else
                 {
-                    Fill(rect, new Color(0.22f * washMultiply.r, 0.16f * washMultiply.g, 0.10f * washMultiply.b, 0.95f * washMultiply.a));
+                    Fill(rect, new Color(0.22f * shade.r, 0.16f * shade.g, 0.10f * shade.b, 0.95f * shade.a));
                     Fill(new Rect(rect.x, rect.yMax - 2f, rect.width, 2f), new Color(0f, 0f, 0f, 0.5f));
                 }
             }
