@@ -187,7 +187,7 @@ namespace GardeRio
                 if (!Tables.TryGetValue("English", out english))
                     return;
                 string path = Path.Combine(Folder, "_template.txt");
-                const string head = "# HL Groups 0.6.0 - every text of the interface, in English.";
+                const string head = "# " + Plugin.DisplayName + " " + Plugin.Version + " - every text of the interface, in English.";
                 // An existing file is rewritten only when its first line differs from head.
                 if (File.Exists(path) && File.ReadLines(path, Encoding.UTF8).FirstOrDefault() == head)
                     return;

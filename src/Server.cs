@@ -482,8 +482,8 @@ namespace GardeRio
                 // at 50 and the leader never online, a member may take the lead from 350.
                 float since = WentOffline.TryGetValue(group.Leader, out float gone) ? gone : _loadedAt;
 
-                bool empty = !ByPlayer.ContainsKey(group.Leader);
-                if (!empty || Now - since < LeaderAbsence)
+                bool leaderOffline = !ByPlayer.ContainsKey(group.Leader);
+                if (!leaderOffline || Now - since < LeaderAbsence)
                 {
                     Tell(me, "not_leader", "");
                     return;
@@ -689,11 +689,11 @@ namespace GardeRio
                 Groups.Remove(group.Id);
 
                 foreach (long member in disbanded)
-                    if (ByPlayer.TryGetValue(member, out Online local))
+                    if (ByPlayer.TryGetValue(member, out Online onlinePlayer))
                     {
-                        Tell(local, kicked ? "kicked" : "left", gone);
-                        Tell(local, "disbanded", "");
-                        SendSnapshot(local);
+                        Tell(onlinePlayer, kicked ? "kicked" : "left", gone);
+                        Tell(onlinePlayer, "disbanded", "");
+                        SendSnapshot(onlinePlayer);
                     }
             }
             else
@@ -978,8 +978,8 @@ namespace GardeRio
                         // A leader who is not among the loaded members is replaced by the first
                         // member.
                         if (!restored.Members.Contains(restored.Leader)) restored.Leader = restored.Members[0];
-                        if (parts.Length >= 5 && int.TryParse(parts[4], out int pipColour))
-                            restored.Color = Mathf.Clamp(pipColour, 0, 7);
+                        if (parts.Length >= 5 && int.TryParse(parts[4], out int colour))
+                            restored.Color = Mathf.Clamp(colour, 0, 7);
                         // Everything after the fifth separator is the name; Clean drops any '|'
                         // that the rejoining brings back.
                         if (parts.Length >= 6) restored.Name = Clean(string.Join("|", parts.Skip(5)), 24);
@@ -998,13 +998,13 @@ namespace GardeRio
 
                 Plugin.Log.LogInfo($"Loaded {Groups.Count} group(s) from {path}.");
             }
-            catch (Exception saveProblem)
+            catch (Exception readProblem)
             {
                 // Nothing half-read is kept; the file is moved aside so it may be repaired.
                 Groups.Clear();
                 GroupOf.Clear();
                 _nextId = 1;
-                SetAside(path, saveProblem);
+                SetAside(path, readProblem);
             }
         }
 
@@ -1053,8 +1053,7 @@ namespace GardeRio
         private static string Quote(string text)
         {
             System.Text.StringBuilder b = new System.Text.StringBuilder("\"");
-            string s = text ?? "";
-            foreach (char c in s)
+            foreach (char c in text ?? "")
             {
                 // Quotes and backslashes are escaped and control characters become spaces, so that
                 // the JSON string stays valid.
@@ -1093,7 +1092,7 @@ namespace GardeRio
             IEnumerable<string> duelParts = Duels.Select(duel =>
                 "{\"a\":" + duel.A + ",\"b\":" + duel.B + ",\"scoreA\":" + duel.ScoreA + ",\"scoreB\":" + duel.ScoreB + "}");
 
-            return "{\"version\":" + Quote("0.6.0") + ",\"playersWithMod\":" + ByUid.Count
+            return "{\"version\":" + Quote(Plugin.Version) + ",\"playersWithMod\":" + ByUid.Count
                  + ",\"groups\":[" + string.Join(",", groupParts) + "]"
                  + ",\"guilds\":[" + string.Join(",", guildParts) + "]"
                  + ",\"duels\":[" + string.Join(",", duelParts) + "]}";
