@@ -33,7 +33,7 @@ namespace GardeRio
             if (yes && Extra.AskKind == 2 && Extra.AskId == id && !Teleports.CanTravel()) yes = false;
 
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)16);
+            pkg.Write((byte)Net.C.AskAnswer);
             pkg.Write(yes);
             pkg.Write(id);
             Net.ToServer(pkg);

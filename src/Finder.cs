@@ -38,7 +38,7 @@ namespace GardeRio
             _nextRequest = now + 3f;
 
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)20);
+            pkg.Write((byte)Net.C.FinderList);
             Net.ToServer(pkg);
         }
 
@@ -67,7 +67,7 @@ namespace GardeRio
         internal static void Set(bool listed, string note)
         {
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)21);
+            pkg.Write((byte)Net.C.FinderSet);
             pkg.Write(listed);
             pkg.Write(note ?? "");
             Net.ToServer(pkg);
@@ -79,7 +79,7 @@ namespace GardeRio
         internal static void Join(int groupId)
         {
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)22);
+            pkg.Write((byte)Net.C.FinderJoin);
             pkg.Write(groupId);
             Net.ToServer(pkg);
         }

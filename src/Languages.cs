@@ -48,8 +48,8 @@ namespace GardeRio
                 _ready = true;
                 Tables["English"] = english;
                 Tables["Turkish"] = turkish;
-                foreach (KeyValuePair<string, string> b in LangPacks.All)
-                    Tables[b.Key] = Parse(b.Value.Split('\n'));
+                foreach (KeyValuePair<string, string> pack in LangPacks.All)
+                    Tables[pack.Key] = Parse(pack.Value.Split('\n'));
                 LoadFiles();
             }
             string wanted = Wanted();

@@ -101,7 +101,7 @@ namespace GardeRio
         private static void Send(bool set, ZDOID id, Vector3 position, string name, int level)
         {
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)17);
+            pkg.Write((byte)Net.C.Mark);
             pkg.Write(set);
             if (set)
             {

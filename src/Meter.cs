@@ -65,9 +65,9 @@ namespace GardeRio
             }
             if (attacker == 0L) return;
 
-            float add;
-            Credits.TryGetValue(attacker, out add);
-            Credits[attacker] = add + lost;
+            float soFar;
+            Credits.TryGetValue(attacker, out soFar);
+            Credits[attacker] = soFar + lost;
         }
 
         internal static void Tick()
@@ -91,14 +91,14 @@ namespace GardeRio
             else if (Client.ServerPresent && Extra.Known)
             {
                 ZPackage pkg = new ZPackage();
-                pkg.Write((byte)18);
+                pkg.Write((byte)Net.C.Damage);
                 // The count and the entries are both capped at 32, so the count always matches
                 // what follows.
                 pkg.Write(Mathf.Min(Credits.Count, 32));
-                int a = 0;
+                int written = 0;
                 foreach (KeyValuePair<long, float> pair in Credits)
                 {
-                    if (a++ >= 32) break;
+                    if (written++ >= 32) break;
                     pkg.Write(pair.Key);
                     pkg.Write(pair.Value);
                 }
@@ -112,7 +112,7 @@ namespace GardeRio
         internal static void AskReset()
         {
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)19);
+            pkg.Write((byte)Net.C.MeterReset);
             Net.ToServer(pkg);
         }
     }

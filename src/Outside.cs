@@ -14,7 +14,7 @@ namespace GardeRio
         /// <summary>
         /// Requests go only to URLs starting with one of these prefixes, compared ignoring case.
         /// </summary>
-        private static readonly string[] WebhookHosts = new string[]
+        private static readonly string[] WebhookPrefixes = new string[]
         {
             "https://discord.com/api/webhooks/",
             "https://discordapp.com/api/webhooks/",
@@ -33,7 +33,7 @@ namespace GardeRio
 
         private static bool IsWebhook(string url)
         {
-            return Array.Exists(WebhookHosts, host => url.StartsWith(host, StringComparison.OrdinalIgnoreCase));
+            return Array.Exists(WebhookPrefixes, prefix => url.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
         }
 
         private static bool Wanted(string kind)

@@ -64,7 +64,7 @@ namespace GardeRio
             if (!summon && !CanTravel()) return;
 
             ZPackage pkg = new ZPackage();
-            pkg.Write((byte)15);
+            pkg.Write((byte)Net.C.TeleportAsk);
             pkg.Write(memberId);
             pkg.Write(summon);
             Net.ToServer(pkg);
@@ -96,7 +96,7 @@ namespace GardeRio
                 // Paid only on success, and then the host is told.
                 Pay(me);
                 ZPackage pkg = new ZPackage();
-                pkg.Write((byte)39);
+                pkg.Write((byte)Net.C.TeleportStarted);
                 Net.ToServer(pkg);
             }
 

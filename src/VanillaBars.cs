@@ -105,9 +105,9 @@ namespace GardeRio
 
             // A bar placed in this frame or the previous one stays. For example, one placed in
             // frame 10 is hidden by LateTick in frame 12.
-            int now = Time.frameCount - 1;
+            int previousFrame = Time.frameCount - 1;
             foreach (Bar bar in Bars.Values)
-                if (bar.Root != null && bar.Frame < now && bar.Root.activeSelf) bar.Root.SetActive(false);
+                if (bar.Root != null && bar.Frame < previousFrame && bar.Root.activeSelf) bar.Root.SetActive(false);
         }
 
         static void DestroyAll()
@@ -152,14 +152,14 @@ namespace GardeRio
                 root, new Vector2(0, Screen.height), cam, out Vector3 origin);
             RectTransformUtility.ScreenPointToWorldPointInRectangle(
                 root, new Vector2(100, Screen.height), cam, out Vector3 aside);
-            float gui = Vector3.Distance(origin, aside) / 100f;
+            float worldPerPixel = Vector3.Distance(origin, aside) / 100f;
             Vector3 parentScale = root.lossyScale;
-            if (gui <= 0f || Mathf.Approximately(parentScale.x, 0f) || Mathf.Approximately(parentScale.y, 0f)) return false;
+            if (worldPerPixel <= 0f || Mathf.Approximately(parentScale.x, 0f) || Mathf.Approximately(parentScale.y, 0f)) return false;
 
             _layout.position = origin;
             // Dividing by the parent's world scale makes one layout unit equal Scale screen
-            // pixels. For example, gui 0.01, parent 0.01 and Scale 1.5 give a local scale of 1.5.
-            _layout.localScale = new Vector3(Scale * gui / parentScale.x, Scale * gui / parentScale.y, 1f);
+            // pixels. For example, worldPerPixel 0.01, parent 0.01 and Scale 1.5 give a local scale of 1.5.
+            _layout.localScale = new Vector3(Scale * worldPerPixel / parentScale.x, Scale * worldPerPixel / parentScale.y, 1f);
             // Runs every frame, so the bars stay above HUD parts added later.
             _layout.SetAsLastSibling();
             return true;
@@ -272,9 +272,9 @@ namespace GardeRio
             }
         }
 
-        static GuiBar Find(Transform frame, string name)
+        static GuiBar Find(Transform parent, string name)
         {
-            Transform child = frame.Find(name);
+            Transform child = parent.Find(name);
             return child != null ? child.GetComponent<GuiBar>() : null;
         }
     }
